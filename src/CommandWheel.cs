@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using BepInEx.Configuration;
-using GuiUtils;
 using UnityEngine;
 
 namespace Mivovia;

@@ -511,7 +511,7 @@ internal static class Formation
         s_found.Clear();
         foreach (MivoviaNpc npc in MivoviaNpc.All)
         {
-            if (!npc || !npc.NView.IsValid() || npc.IsDead() || npc.GetMode() != MivoviaNpc.Mode.Follow ||
+            if (!npc || !npc.NView.IsValid() || npc.IsDead() || npc.GetMode() != Mode.Follow ||
                 npc.GetFollowId() != id || Vector3.Distance(npc.transform.position, t.Pos) > 80f)
             {
                 continue;

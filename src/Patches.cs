@@ -372,7 +372,7 @@ internal static class Patches
             foreach (MivoviaNpc helper in MivoviaNpc.All)
             {
                 if (!helper || !helper.NView.IsValid() || helper.IsDead()) continue;
-                if (helper.GetMode() != FollowMode.Follow || helper.GetFollowId() != playerId) continue;
+                if (helper.GetMode() != Mode.Follow || helper.GetFollowId() != playerId) continue;
                 // Only helpers in Follow mode on this player and within 40 units are taken.
                 if ((helper.transform.position - __instance.transform.position).magnitude > 40f) continue;
 

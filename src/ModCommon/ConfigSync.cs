@@ -143,13 +143,13 @@ namespace ModCommon
         /// <param name="section">
         /// The section key; the name shown for it is the one given to Section.
         /// </param>
-        /// <param name="host">
+        /// <param name="synced">
         /// When set, whatever the host uses for this setting is used no
         /// matter what it is set to here.
         /// </param>
         public static ConfigEntry<T> Bind<T>(string section, string key, T defaultValue,
-            string name, string description, bool host,
-            AcceptableValueBase acceptable = null,
+            string name, string description, bool synced,
+            AcceptableValueBase range = null,
             bool relog = false, bool restart = false)
         {
             MenuInfo info = new MenuInfo
@@ -161,17 +161,17 @@ namespace ModCommon
                     ? named : section,
                 RussianDescription = description,
                 Order = s_order++,
-                HostControlled = host,
+                HostControlled = synced,
                 NeedsRelog = relog,
                 NeedsRestart = restart,
-                LockedByHost = host ? (Func<bool>)(() => HostValuesActive) : () => false
+                LockedByHost = synced ? (Func<bool>)(() => HostValuesActive) : () => false
             };
 
             // The description string is fixed in the language current at bind time. The MenuInfo
             // tag gives menus text that follows later language changes.
             ConfigEntry<T> entry = s_cfg.Bind(section, key, defaultValue,
-                new ConfigDescription(info.Description, acceptable, info));
-            if (host)
+                new ConfigDescription(info.Description, range, info));
+            if (synced)
             {
                 s_hostEntries.Add(entry);
             }
