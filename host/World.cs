@@ -1,0 +1,71 @@
+// The loader's and the game's part: plug-ins load once per process, then worlds start and are left in the same process.
+using System;
+using System.Collections.Generic;
+using BepInEx;
+using BepInEx.Bootstrap;
+using UnityEngine;
+
+namespace Host;
+
+public static class World
+{
+    // The small world: land with ground up to the shore, sea beside it.
+    public const float Shore = 100f, LandHeight = 32f, SeaBed = 24f;
+
+    private static bool s_loaded;
+
+    public static float GroundAt(float x, float z) => x < Shore ? LandHeight : SeaBed;
+
+    // As the loader does: every plug-in is a component on its own kept object, awake before any world.
+    public static void LoadPlugins(string configDir, ICollection<string> with)
+    {
+        if (s_loaded) return;
+        s_loaded = true;
+        if (configDir != null) Paths.ConfigPath = configDir;
+        Load(typeof(Mivovia.Plugin));
+        if (with.Contains("artisan")) Load(typeof(Artisan_Mastery.ArtisanPlugin));
+        if (with.Contains("shanties")) Load(typeof(Shanties.ShantiesPlugin));
+    }
+
+    private static void Load(Type plugin) => Chainloader.Load(plugin, new GameObject(plugin.Name));
+
+    // A fresh world: the network, the prefab scene and item database awake with the game's content, the screens, then
+    // Game.Start and the local player spawned on the land.
+    public static Player Start(int seed)
+    {
+        UnityEngine.Random.InitState(seed);
+        Physics.GroundHeight = GroundAt;
+        Content.Build();
+        new GameObject("_ZNet").AddComponent<ZNet>();
+        Awake<ZNetScene>(s => s.m_prefabs.AddRange(Content.Prefabs));
+        Awake<ObjectDB>(db =>
+        {
+            db.m_items.AddRange(Content.Items);
+            db.m_recipes.AddRange(Content.Recipes);
+        });
+        var screens = new GameObject("_GameMain");
+        foreach (Type t in new[] { typeof(ZoneSystem), typeof(EnvMan), typeof(MessageHud), typeof(Chat), typeof(Minimap),
+                     typeof(Hud), typeof(InventoryGui), typeof(TextInput), typeof(Menu), typeof(global::Console),
+                     typeof(GameCamera) })
+            screens.AddComponent(t);
+        Game game = screens.AddComponent<Game>();
+        Engine.Step();
+        game.SpawnPlayer(new Vector3(0f, LandHeight, 0f));
+        Engine.Step();
+        return Player.m_localPlayer;
+    }
+
+    // Components whose Awake reads lists filled in beforehand wake only when their object is switched on.
+    private static void Awake<T>(Action<T> fill) where T : Component
+    {
+        var go = new GameObject("_" + typeof(T).Name);
+        go.SetActive(false);
+        fill(go.AddComponent<T>());
+        go.SetActive(true);
+    }
+
+    public static void Leave()
+    {
+        if (Game.instance) Game.instance.Shutdown();
+    }
+}
