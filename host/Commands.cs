@@ -41,6 +41,31 @@ public sealed class Commands
             case "state": State(); break;
             case "set": Set(a[1], string.Join(" ", a.Skip(2))); break;
             case "settings": Settings(); break;
+            case "save": Config.Save(); break;
+            case "language": Localization.instance.SetupLanguage(a[1]); break;
+            case "leave": World.Leave(); World.Start(1); m_messagesSeen = m_linesSeen = 0; break;
+            case "craft": Craft(a[1]); break;
+            case "equip": Me.EquipItem(Held(a[1])); Engine.Step(); break;
+            case "walk": Walk(new Vector3(F(a[1]), 0f, F(a[2]))); break;
+            case "warp": Warp(F(a[1]), F(a[2])); break;
+            case "look": Me.SetLookDir(new Vector3(F(a[1]), F(a[2]), F(a[3])) - Me.GetHeadPoint()); Engine.Step(); break;
+            case "key": Input.Tap(Key(a[1])); Engine.Step(); break;
+            case "hold": Input.SetKey(Key(a[1]), true); Engine.Step(); break;
+            case "release": Input.SetKey(Key(a[1]), false); Engine.Step(); break;
+            case "scroll": Input.mouseScrollDelta = new Vector2(0f, F(a[1])); Engine.Step(); break;
+            case "mouse": Input.mousePosition = new Vector3(F(a[1]), Screen.height - F(a[2]), 0f); Engine.Step(); break;
+            case "click": Click(int.Parse(a[1])); break;
+            case "type": TextInput.instance.Submit(string.Join(" ", a.Skip(1))); Engine.Step(); break;
+            case "radial": Hud.instance.m_radialMenu.Interact(int.Parse(a[1])); Engine.Step(); break;
+            case "interact": Interact(a.Length > 1 && a[1] == "alt"); break;
+            case "hover": m_out.WriteLine("hover: " + (Hovered() is Hoverable h ? Localization.instance.Localize(h.GetHoverText()) : "nothing")); break;
+            case "screen": Screen_(); break;
+            case "time": EnvMan.instance.SetDayFraction(a[1] == "night" ? 0f : 0.5f); Engine.Step(); break;
+            case "weather": EnvMan.instance.SetEnvironment(char.ToUpperInvariant(a[1][0]) + a[1].Substring(1)); Engine.Step(); break;
+            case "portal": Portal(F(a[1]), F(a[2])); break;
+            case "sail": Sail(new Vector3(F(a[1]), 0f, F(a[2]))); break;
+            case "sit": Sit(); break;
+            case "hit": Hit(a[1], F(a[2])); break;
             default: m_out.WriteLine("unknown command: " + a[0]); break;
         }
         Seen();
@@ -78,6 +103,135 @@ public sealed class Commands
         ItemDrop.ItemData data = Held(item);
         if (data == null) m_out.WriteLine("no " + item + " in the inventory");
         else Me.UseItem(Me.GetInventory(), data);
+        Engine.Step();
+    }
+
+    private static KeyCode Key(string name) => name.Length == 1 && char.IsDigit(name[0])
+        ? KeyCode.Alpha0 + (name[0] - '0') : (KeyCode)Enum.Parse(typeof(KeyCode), name, true);
+
+    private static void Click(int button)
+    {
+        Input.SetMouseButton(button, true);
+        Engine.Step();
+        Input.SetMouseButton(button, false);
+        Engine.Step();
+    }
+
+    private void Craft(string item)
+    {
+        Recipe recipe = ObjectDB.instance.m_recipes.FirstOrDefault(r => r.m_item && r.m_item.name == item);
+        string refusal = recipe ? recipe.CheckCraft(Me.GetInventory(), Me.transform.position) : "no recipe";
+        if (refusal == null && recipe.Craft(Me.GetInventory(), Me.transform.position)) m_out.WriteLine("crafted " + item);
+        else m_out.WriteLine($"cannot craft {item}: {refusal}");
+    }
+
+    // The player's legs: heads for the spot a frame at a time, for at most a minute.
+    private void Walk(Vector3 to)
+    {
+        for (int i = 0; i < 3000; i++)
+        {
+            Vector3 d = to - Me.transform.position;
+            d.y = 0f;
+            if (d.magnitude < 0.3f) break;
+            Me.SetMoveDir(d.normalized);
+            Me.SetLookDir(d.normalized);
+            Engine.Step();
+        }
+        Me.SetMoveDir(Vector3.zero);
+        Engine.Step();
+    }
+
+    private static void Warp(float x, float z)
+    {
+        Me.transform.position = new Vector3(x, Mathf.Max(World.GroundAt(x, z), ZoneSystem.instance.m_waterLevel), z);
+        Engine.Step();
+    }
+
+    // What the crosshair is on: the first hoverable along the player's look within reach.
+    private static Component Hovered()
+    {
+        Vector3 eye = Me.GetHeadPoint();
+        foreach (RaycastHit hit in Physics.RaycastAll(eye, Me.GetLookDir(), 4f).OrderBy(h => h.distance))
+        {
+            if (hit.collider.transform.root == Me.transform) continue;
+            var h = hit.collider.GetComponentInParent<Hoverable>() as Component;
+            if (h) return h;
+        }
+        return null;
+    }
+
+    // The game's use key on what the crosshair is on, unless a screen holds the input.
+    private void Interact(bool alt)
+    {
+        if (StoreGui.IsVisible() || !(Hovered() is Interactable target)) m_out.WriteLine("nothing to interact with");
+        else target.Interact(Me, false, alt);
+        Engine.Step();
+    }
+
+    private void Screen_()
+    {
+        foreach (GUI.Record r in GUI.Drawn.Where(r => !string.IsNullOrEmpty(r.Text)))
+            m_out.WriteLine($"{r.Kind} ({r.Rect.x:0},{r.Rect.y:0} {r.Rect.width:0}x{r.Rect.height:0}) {r.Text}");
+        if (Hud.InRadial()) m_out.WriteLine(Hud.instance.m_radialMenu.Describe());
+    }
+
+    private void Portal(float x, float z)
+    {
+        Me.TeleportTo(new Vector3(x, World.GroundAt(x, z), z), Me.transform.rotation, true);
+        for (int i = 0; i < 500 && Me.IsTeleporting(); i++) Engine.Step();
+        Engine.Step();
+    }
+
+    // At the helm of the nearest ship, then along its course until it stops.
+    private void Sail(Vector3 to)
+    {
+        ShipControlls helm = UnityEngine.Object.FindObjectsOfType<ShipControlls>()
+            .OrderBy(c => Vector3.Distance(c.transform.position, Me.transform.position)).FirstOrDefault();
+        if (!helm)
+        {
+            m_out.WriteLine("no ship");
+            return;
+        }
+        if (Me.GetControlledShip() == null) helm.Interact(Me, false, false);
+        Ship ship = helm.GetComponentInParent<Ship>();
+        ship.SailTo(to);
+        for (int i = 0; i < 6000 && ship.IsSailing(); i++) Engine.Step();
+    }
+
+    // On the nearest chair within reach, else down on the ground; again to stand up, which takes a step as in the game.
+    private static void Sit()
+    {
+        if (Me.IsAttached() || Me.InEmote())
+        {
+            Me.SetMoveDir(Me.transform.forward);
+            Engine.Step();
+            Me.SetMoveDir(Vector3.zero);
+        }
+        else
+        {
+            Chair chair = UnityEngine.Object.FindObjectsOfType<Chair>()
+                .Where(c => Vector3.Distance(c.transform.position, Me.transform.position) < 2.5f).FirstOrDefault();
+            if (chair) chair.Interact(Me, false, false);
+            else Me.StartEmote("sit", false);
+        }
+        Engine.Step();
+    }
+
+    // A blow from the player on a helper (by name) or the nearest creature of a prefab, however far.
+    private void Hit(string target, float damage)
+    {
+        Character c = MivoviaNpc.All.FirstOrDefault(n => n.GetHelperName() == target) as Character
+            ?? Character.GetAllCharacters().Where(ch => ch && Utils.GetPrefabName(ch.gameObject) == target)
+                .OrderBy(ch => Vector3.Distance(ch.transform.position, Me.transform.position)).FirstOrDefault();
+        if (!c)
+        {
+            m_out.WriteLine("no " + target);
+            return;
+        }
+        var hit = new HitData { m_point = c.GetCenterPoint(), m_dir = (c.transform.position - Me.transform.position).normalized };
+        hit.m_damage.m_slash = damage;
+        hit.SetAttacker(Me);
+        c.Damage(hit);
         Engine.Step();
     }
 

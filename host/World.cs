@@ -43,12 +43,9 @@ public static class World
             db.m_items.AddRange(Content.Items);
             db.m_recipes.AddRange(Content.Recipes);
         });
-        var screens = new GameObject("_GameMain");
-        foreach (Type t in new[] { typeof(ZoneSystem), typeof(EnvMan), typeof(MessageHud), typeof(Chat), typeof(Minimap),
-                     typeof(Hud), typeof(InventoryGui), typeof(TextInput), typeof(Menu), typeof(global::Console),
-                     typeof(GameCamera) })
-            screens.AddComponent(t);
-        Game game = screens.AddComponent<Game>();
+        Hud.CreateScreens();
+        var main = new GameObject("_GameMain", typeof(ZoneSystem), typeof(EnvMan));
+        Game game = main.AddComponent<Game>();
         Engine.Step();
         game.SpawnPlayer(new Vector3(0f, LandHeight, 0f));
         Engine.Step();
