@@ -51,6 +51,7 @@ public class Player : Humanoid
     {
         m_localPlayer = this;
         if (GetPlayerID() == 0) SetPlayerID(ZNet.GetUID(), GetPlayerName());
+        ZNet.instance.SetCharacterID(m_nview.GetZDO().m_uid);
         m_teleporting = false;
     }
 

@@ -36,7 +36,9 @@ public class ZDO
     public Quaternion GetRotation() => m_rotation;
     public void SetRotation(Quaternion rotation) => m_rotation = rotation;
     public long GetOwner() => m_owner;
-    public void SetOwner(long uid) => m_owner = uid;
+    // A ZDO never reaches another process here (only routed RPCs cross), so one handed to a joined peer stays with this
+    // process, which alone has the object to run.
+    public void SetOwner(long uid) => m_owner = ZNet.instance && ZNet.instance.GetPeer(uid) != null ? ZDOMan.GetSessionID() : uid;
     public bool IsOwner() => m_owner == ZDOMan.GetSessionID();
     public bool IsValid() => m_valid;
     internal void Invalidate() => m_valid = false;

@@ -26,6 +26,14 @@ public class ZDOMan
         return zdo;
     }
 
+    // Under an id another process gave it (the server's mirror of a joined player's character), owned by that process.
+    public ZDO CreateNewZDO(ZDOID uid, Vector3 position, int prefab)
+    {
+        var zdo = new ZDO(uid, prefab, position, uid.UserID);
+        m_objectsByID[uid] = zdo;
+        return zdo;
+    }
+
     public ZDO GetZDO(ZDOID id) => m_objectsByID.TryGetValue(id, out ZDO zdo) ? zdo : null;
 
     public void DestroyZDO(ZDO zdo)

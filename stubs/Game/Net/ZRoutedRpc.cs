@@ -48,8 +48,8 @@ public class ZRoutedRpc
         Route(message);
     }
 
-    // The one place messages are delivered. A peer transport hands arriving messages here and takes from here the ones that
-    // are for other peers (target elsewhere, or Everybody from this peer); until then there are no other peers.
+    // The one place messages are delivered. The peer transport (ZNet) hands arriving messages here and takes from here the
+    // ones that are for other peers (target elsewhere, or Everybody).
     public void Route(ZPackage message)
     {
         message.SetPos(0);
@@ -57,6 +57,8 @@ public class ZRoutedRpc
         long target = message.ReadLong();
         int name = message.ReadInt();
         ZPackage parameters = message.ReadPackage();
+        // Out to the other peers first, so what a handler sends in turn follows it.
+        if (ZNet.instance) ZNet.instance.Relay(message, target);
         if (target == Everybody || target == ZNet.GetUID())
         {
             // A name nobody registered here (a plug-in this peer lacks) is dropped, as a peer would.
