@@ -42,7 +42,7 @@ public sealed class Commands
             case "set": Set(a[1], string.Join(" ", a.Skip(2))); break;
             case "settings": Settings(); break;
             case "save": Config.Save(); break;
-            case "language": Localization.instance.SetupLanguage(a[1]); break;
+            case "language": Language(a[1]); break;
             case "leave": World.Leave(); World.Start(1); m_messagesSeen = m_linesSeen = 0; break;
             case "craft": Craft(a[1]); break;
             case "equip": Me.EquipItem(Held(a[1])); Engine.Step(); break;
@@ -266,9 +266,18 @@ public sealed class Commands
         m_out.WriteLine($"{setting} = {entry.GetSerializedValue()}");
     }
 
-    // As a configuration dialog reads it: the entry's value and the public properties of its description's tag.
+    // As the game's options do: the choice is kept in the player's preferences and the game sets the language up.
+    private static void Language(string name)
+    {
+        PlatformPrefs.SetString("language", name);
+        Localization.instance.SetupLanguage(name);
+    }
+
+    // As a configuration dialog reads it: the mod's name and description over its entries, then each entry's value and the
+    // public properties of its description's tag, greyed while the tag says the host decides it.
     private void Settings()
     {
+        string mod = null;
         foreach (ConfigDefinition key in Config.Keys)
         {
             ConfigEntryBase entry = Config[key];
@@ -276,8 +285,9 @@ public sealed class Commands
             if (tag == null) continue;
             string Read(string name) => Convert.ToString(tag.GetType().GetProperty(name).GetValue(tag), CultureInfo.InvariantCulture);
             var locked = (Func<bool>)tag.GetType().GetProperty("LockedByHost").GetValue(tag);
+            if (Read("ModName") != mod) m_out.WriteLine($"{mod = Read("ModName")}: {Read("ModDescription")}");
             m_out.WriteLine($"{Read("Order")}. [{Read("Section")}] {Read("Name")} = {entry.GetSerializedValue()}"
-                + (locked() ? " (set by the host)" : "") + $" -- {Read("ModName")}");
+                + (locked() ? " (greyed: set by the host)" : ""));
             m_out.WriteLine("    " + Read("Description").Replace("\n", " "));
         }
     }

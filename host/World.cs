@@ -30,13 +30,21 @@ public static class World
     private static void Load(Type plugin) => Chainloader.Load(plugin, new GameObject(plugin.Name));
 
     // A fresh world: the network, the prefab scene and item database awake with the game's content, the screens, then
-    // Game.Start and the local player spawned on the land.
-    public static Player Start(int seed)
+    // Game.Start and the local player spawned on the land. With a port it takes joining processes on loopback (listen) or
+    // joins the world another process hosts there (connect), under a uid of its own process id, which no other running
+    // process has.
+    public static Player Start(int seed, int listen = 0, int connect = 0)
     {
         UnityEngine.Random.InitState(seed);
         Physics.GroundHeight = GroundAt;
         Content.Build();
-        new GameObject("_ZNet").AddComponent<ZNet>();
+        ZNet.s_requestedUID = connect > 0 ? Environment.ProcessId : 0;
+        Awake<ZNet>(n =>
+        {
+            n.m_listenPort = listen;
+            n.m_connectPort = connect;
+        });
+        if (connect > 0 && ZNet.instance.GetPeers().Count == 0) throw new InvalidOperationException("no world to join on port " + connect);
         Awake<ZNetScene>(s => s.m_prefabs.AddRange(Content.Prefabs));
         Awake<ObjectDB>(db =>
         {
