@@ -122,7 +122,7 @@ public sealed class Commands
         Recipe recipe = ObjectDB.instance.m_recipes.FirstOrDefault(r => r.m_item && r.m_item.name == item);
         string refusal = recipe ? recipe.CheckCraft(Me.GetInventory(), Me.transform.position) : "no recipe";
         if (refusal == null && recipe.Craft(Me.GetInventory(), Me.transform.position)) m_out.WriteLine("crafted " + item);
-        else m_out.WriteLine($"cannot craft {item}: {refusal}");
+        else m_out.WriteLine($"cannot craft {item}: {Localization.instance.Localize(refusal)}");
     }
 
     // The player's legs: heads for the spot a frame at a time, for at most a minute.
