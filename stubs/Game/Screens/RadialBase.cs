@@ -38,10 +38,11 @@ public class RadialBase : MonoBehaviour
         get { return IsOpen && m_elements.Count > 0; }
     }
 
-    // A null back opens a top-level wheel; otherwise back is the wheel this one's back element returns to.
+    // A null back opens a top-level wheel; otherwise back is the wheel this one's back element returns to. A hidden
+    // menu (its object switched off, as with the HUD hidden) does not open.
     public void Open(IRadialConfig config, IRadialConfig back)
     {
-        if (!CanOpen) return;
+        if (!CanOpen || !gameObject.activeInHierarchy) return;
         if (back == null) m_back.Clear();
         else m_back.Push(back);
         Show(config);
