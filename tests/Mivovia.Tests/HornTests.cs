@@ -7,17 +7,10 @@ using Xunit;
 
 namespace Mivovia.Tests;
 
-public class HornTests : Play, IDisposable
+public class HornTests : Play
 {
     private static string L(string text, params string[] words) => Localization.instance.Localize(text, words);
 
-    // Settings live as long as the plug-in: each test puts back what it changed.
-    void IDisposable.Dispose()
-    {
-        ConfigFile config = Chainloader.PluginInfos[Plugin.Guid].Instance.Config;
-        foreach (ConfigDefinition key in config.Keys) config[key].BoxedValue = config[key].DefaultValue;
-        Dispose();
-    }
 
     private static int Horns() => Player.m_localPlayer.GetInventory().CountItems(Prefabs.HornToken);
 

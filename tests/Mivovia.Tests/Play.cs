@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using BepInEx.Bootstrap;
+using BepInEx.Configuration;
 using Host;
 using Xunit;
 
@@ -32,5 +34,11 @@ public abstract class Play : IDisposable
         return m_out.ToString();
     }
 
-    public void Dispose() => World.Leave();
+    // Settings live as long as the plug-in: each test's world is left with every setting back at its default.
+    public virtual void Dispose()
+    {
+        World.Leave();
+        ConfigFile config = Chainloader.PluginInfos[Plugin.Guid].Instance.Config;
+        foreach (ConfigDefinition key in config.Keys) config[key].BoxedValue = config[key].DefaultValue;
+    }
 }

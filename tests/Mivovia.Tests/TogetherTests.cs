@@ -13,7 +13,7 @@ using Xunit;
 namespace Mivovia.Tests;
 
 // Two processes on loopback: a second host process serves a world and this one joins it as the client.
-public class TogetherTests : Play, IDisposable
+public class TogetherTests : Play
 {
     private Process m_server;
     private readonly StringBuilder m_heard = new StringBuilder();
@@ -74,7 +74,7 @@ public class TogetherTests : Play, IDisposable
         return seen;
     }
 
-    public new void Dispose()
+    public override void Dispose()
     {
         base.Dispose();
         if (m_server == null) return;

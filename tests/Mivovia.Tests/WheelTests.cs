@@ -7,15 +7,8 @@ using Xunit;
 
 namespace Mivovia.Tests;
 
-public class WheelTests : Play, System.IDisposable
+public class WheelTests : Play
 {
-    // The settings outlive the world, so they go back to their defaults.
-    void System.IDisposable.Dispose()
-    {
-        var config = Chainloader.PluginInfos[Plugin.Guid].Instance.Config;
-        foreach (var key in config.Keys) config[key].BoxedValue = config[key].DefaultValue;
-        Dispose();
-    }
 
     static readonly string[] Open = { "hold LeftShift", "scroll 1", "release LeftShift" };
     static string L(string token, params string[] a) => Localization.instance.Localize(token, a);
