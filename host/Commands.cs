@@ -47,7 +47,7 @@ public sealed class Commands
             case "craft": Craft(a[1]); break;
             case "equip": Me.EquipItem(Held(a[1])); Engine.Step(); break;
             case "walk": Walk(new Vector3(F(a[1]), 0f, F(a[2]))); break;
-            case "warp": Warp(F(a[1]), F(a[2])); break;
+            case "warp": Warp(F(a[1]), F(a[2]), a.Length > 3 ? F(a[3]) : (float?)null); break;
             case "look": Me.SetLookDir(new Vector3(F(a[1]), F(a[2]), F(a[3])) - Me.GetHeadPoint()); Engine.Step(); break;
             case "key": Input.Tap(Key(a[1])); Engine.Step(); break;
             case "hold": Input.SetKey(Key(a[1]), true); Engine.Step(); break;
@@ -141,9 +141,10 @@ public sealed class Commands
         Engine.Step();
     }
 
-    private static void Warp(float x, float z)
+    // On the ground (or the water), or at a height given, to fall onto whatever is below.
+    private static void Warp(float x, float z, float? y)
     {
-        Me.transform.position = new Vector3(x, Mathf.Max(World.GroundAt(x, z), ZoneSystem.instance.m_waterLevel), z);
+        Me.transform.position = new Vector3(x, y ?? Mathf.Max(World.GroundAt(x, z), ZoneSystem.instance.m_waterLevel), z);
         Engine.Step();
     }
 

@@ -367,6 +367,7 @@ public class Rigidbody : Component
         Collider[] own = GetComponentsInChildren<Collider>();
         float bottom = BottomOffset(own, t.position.y);
         Vector3 pos = t.position + m_velocity * dt;
+        if (m_velocity.x != 0f || m_velocity.z != 0f) pos = Physics.Block(own, t.position, pos, ref m_velocity);
         if (angularVelocity.sqrMagnitude > 1e-12f && (constraints & RigidbodyConstraints.FreezeRotation) != RigidbodyConstraints.FreezeRotation)
             t.rotation = Quaternion.AngleAxis(angularVelocity.magnitude * dt * Mathf.Rad2Deg, angularVelocity) * t.rotation;
         float floor = Physics.Floor(pos, pos.y + bottom, Mathf.Max(0f, -m_velocity.y * dt), own);
@@ -556,6 +557,37 @@ public static class Physics
             floor = Mathf.Max(floor, h.point.y);
         }
         return floor;
+    }
+
+    // Characters do not walk into one another: a body on a character layer that moves towards another one (a pair not
+    // ignoring each other) stops at its side, or goes no deeper if already in it, and keeps only the sideways part of its
+    // velocity. Each is an upright cylinder of its collider's bounds.
+    internal static Vector3 Block(Collider[] own, Vector3 from, Vector3 to, ref Vector3 vel)
+    {
+        int mask = LayerMask.GetMask("character", "character_net");
+        Vector3 shift = to - from;
+        foreach (Collider a in own)
+        {
+            if (!a.m_enabled || a.isTrigger || (mask & 1 << a.gameObject.layer) == 0) continue;
+            Bounds ab = a.bounds;
+            foreach (Collider b in Candidates(mask, QueryTriggerInteraction.Ignore))
+            {
+                if (Array.IndexOf(own, b) >= 0 || GetIgnoreCollision(a, b)) continue;
+                Bounds bb = b.bounds;
+                if (ab.min.y + shift.y >= bb.max.y || ab.max.y + shift.y <= bb.min.y) continue;
+                Vector3 n = ab.center + shift - bb.center, was = ab.center - bb.center;
+                n.y = was.y = 0f;
+                float d = n.magnitude, keep = Mathf.Min(Mathf.Max(ab.extents.x, ab.extents.z) + Mathf.Max(bb.extents.x, bb.extents.z), was.magnitude);
+                if (d >= keep || d < 1e-4f) continue;
+                n /= d;
+                float into = -Vector3.Dot(vel, n);
+                if (into <= 0f) continue;
+                to += n * (keep - d);
+                shift = to - from;
+                vel += n * into;
+            }
+        }
+        return to;
     }
 
     internal static void Simulate(float dt)
