@@ -1,11 +1,22 @@
+using System;
 using System.Linq;
+using BepInEx.Bootstrap;
+using BepInEx.Configuration;
 using UnityEngine;
 using Xunit;
 
 namespace Mivovia.Tests;
 
-public class FollowTests : Play
+public class FollowTests : Play, IDisposable
 {
+    // Settings outlive a world, as in the game: the ones set here go back to their defaults.
+    public new void Dispose()
+    {
+        ConfigFile config = Chainloader.PluginInfos[Plugin.Guid].Instance.Config;
+        foreach (ConfigDefinition key in config.Keys) config[key].BoxedValue = config[key].DefaultValue;
+        base.Dispose();
+    }
+
     private static Player Me => Player.m_localPlayer;
     private static MivoviaNpc H(int i) => MivoviaNpc.All[i];
     private static float XZ(Component c, Vector3 p) => Utils.DistanceXZ(c.transform.position, p);
@@ -48,8 +59,8 @@ public class FollowTests : Play
     {
         Vector3 p = Me.transform.position;
         ZDO zdo = Me.GetComponent<ZNetView>().GetZDO();
-        string[] order = zdo.GetString("mivovia_form_order".GetStableHashCode()).Split(';', System.StringSplitOptions.RemoveEmptyEntries);
-        Assert.Equal((int)System.Enum.Parse<FormationShape>(shape), zdo.GetInt("mivovia_form_shape".GetStableHashCode()));
+        string[] order = zdo.GetString("mivovia_form_order".GetStableHashCode()).Split(';', StringSplitOptions.RemoveEmptyEntries);
+        Assert.Equal((int)Enum.Parse<FormationShape>(shape), zdo.GetInt("mivovia_form_shape".GetStableHashCode()));
         Assert.Equal(3f, zdo.GetFloat("mivovia_form_spacing".GetStableHashCode()));
         Assert.InRange(Mathf.DeltaAngle(zdo.GetFloat("mivovia_form_heading".GetStableHashCode()), Quaternion.LookRotation(ahead).eulerAngles.y), -5f, 5f);
         for (int j = 0; j < 3; j++)
