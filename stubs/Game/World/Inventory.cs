@@ -180,7 +180,6 @@ public class Inventory
     {
         if (!CanAddItem(item) || !fromInventory.ContainsItem(item)) return false;
         fromInventory.RemoveItem(item);
-        item.m_equipped = false;
         return AddItem(item);
     }
 
