@@ -14,6 +14,13 @@ public class PlayerController : MonoBehaviour
     // The host asks this before handing the player's input on.
     public static bool TakeInput() => s_takeInputDelay <= 0f;
 
+    // The game's own use of the mouse: a left click swings the local player's weapon unless a screen holds the input.
+    private void Update()
+    {
+        Player player = GetComponent<Player>();
+        if (player == Player.m_localPlayer && Input.GetMouseButtonDown(0) && TakeInput() && !StoreGui.IsVisible()) player.StartAttack(null, false);
+    }
+
     private void FixedUpdate()
     {
         if (s_takeInputDelay > 0f) s_takeInputDelay -= Time.fixedDeltaTime;

@@ -71,8 +71,10 @@ public class Minimap : MonoBehaviour
         return nearest != null && m_pins.Remove(nearest);
     }
 
+    // The map key opens and shuts the large map unless a text box has the keyboard; Escape shuts it.
     private void Update()
     {
-        if (m_largeMap && ZInput.GetKeyDown(KeyCode.Escape)) m_largeMap = false;
+        if (ZInput.GetKeyDown(KeyCode.M) && !TextInput.IsVisible()) m_largeMap = !m_largeMap;
+        else if (m_largeMap && ZInput.GetKeyDown(KeyCode.Escape)) m_largeMap = false;
     }
 }

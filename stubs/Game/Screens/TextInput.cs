@@ -53,4 +53,12 @@ public class TextInput : MonoBehaviour
     {
         if (m_visible && ZInput.GetKeyDown(KeyCode.Escape)) Hide();
     }
+
+    // The box in the middle of the screen: the question over the text it starts with.
+    private void OnGUI()
+    {
+        if (!m_visible) return;
+        GUI.Label(new Rect(Screen.width * 0.5f - 250f, Screen.height * 0.5f - 60f, 500f, 32f), m_topic);
+        GUI.Box(new Rect(Screen.width * 0.5f - 250f, Screen.height * 0.5f - 20f, 500f, 40f), m_text);
+    }
 }
