@@ -43,7 +43,7 @@ public sealed class Commands
             case "settings": Settings(); break;
             case "save": Config.Save(); break;
             case "language": Localization.instance.SetupLanguage(a[1]); break;
-            case "leave": World.Leave(); World.Start(1); m_messagesSeen = m_linesSeen = 0; break;
+            case "leave": World.Start(World.Seed, World.Leave()); m_messagesSeen = m_linesSeen = 0; break;
             case "craft": Craft(a[1]); break;
             case "equip": Me.EquipItem(Held(a[1])); Engine.Step(); break;
             case "walk": Walk(new Vector3(F(a[1]), 0f, F(a[2]))); break;
@@ -55,7 +55,8 @@ public sealed class Commands
             case "scroll": Input.mouseScrollDelta = new Vector2(0f, F(a[1])); Engine.Step(); break;
             case "mouse": Input.mousePosition = new Vector3(F(a[1]), Screen.height - F(a[2]), 0f); Engine.Step(); break;
             case "click": Click(int.Parse(a[1])); break;
-            case "type": TextInput.instance.Submit(string.Join(" ", a.Skip(1))); Engine.Step(); break;
+            // The text as typed, spaces and all.
+            case "type": TextInput.instance.Submit(line.Substring(Math.Min(line.Length, line.IndexOf("type") + 5))); Engine.Step(); break;
             case "radial": Hud.instance.m_radialMenu.Interact(int.Parse(a[1])); Engine.Step(); break;
             case "interact": Interact(a.Length > 1 && a[1] == "alt"); break;
             case "hover": m_out.WriteLine("hover: " + (Hovered() is Hoverable h ? Localization.instance.Localize(h.GetHoverText()) : "nothing")); break;

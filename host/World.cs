@@ -14,6 +14,9 @@ public static class World
 
     private static bool s_loaded;
 
+    // The seed the current world started with: the same seed gives the same player id, so a reloaded world knows its player.
+    public static int Seed { get; private set; }
+
     public static float GroundAt(float x, float z) => x < Shore ? LandHeight : SeaBed;
 
     // As the loader does: every plug-in is a component on its own kept object, awake before any world.
@@ -30,9 +33,10 @@ public static class World
     private static void Load(Type plugin) => Chainloader.Load(plugin, new GameObject(plugin.Name));
 
     // A fresh world: the network, the prefab scene and item database awake with the game's content, the screens, then
-    // Game.Start and the local player spawned on the land.
-    public static Player Start(int seed)
+    // Game.Start and the local player spawned on the land; a saved world's objects come back around the player.
+    public static Player Start(int seed, byte[] saved = null)
     {
+        Seed = seed;
         UnityEngine.Random.InitState(seed);
         Physics.GroundHeight = GroundAt;
         Content.Build();
@@ -48,6 +52,8 @@ public static class World
         Game game = main.AddComponent<Game>();
         Engine.Step();
         game.SpawnPlayer(new Vector3(0f, LandHeight, 0f));
+        if (saved != null)
+            foreach (ZDO zdo in ZDOMan.instance.Load(new ZPackage(saved))) ZNetScene.instance.CreateObject(zdo);
         Engine.Step();
         return Player.m_localPlayer;
     }
@@ -61,8 +67,13 @@ public static class World
         go.SetActive(true);
     }
 
-    public static void Leave()
+    // Gives back the world's save (its persistent objects), as the game writes it on the way out.
+    public static byte[] Leave()
     {
-        if (Game.instance) Game.instance.Shutdown();
+        if (!Game.instance) return null;
+        var save = new ZPackage();
+        ZDOMan.instance.Save(save);
+        Game.instance.Shutdown();
+        return save.GetArray();
     }
 }
