@@ -33,7 +33,7 @@ public static class Program
         World.LoadPlugins(config, with);
         if (claim != null)
             typeof(Mivovia.Plugin).Assembly.GetType("ModCommon.ConfigSync").GetField("s_version", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, claim);
-        World.Start(seed, listen, connect);
+        World.Start(seed, listen: listen, connect: connect);
         var commands = new Commands(System.Console.Out);
         // Not disposed: the reader thread may still wait on standard input, and the process ends next anyway.
         TextReader input = script != null ? new StreamReader(script) : System.Console.In;

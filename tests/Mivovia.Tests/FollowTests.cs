@@ -7,16 +7,8 @@ using Xunit;
 
 namespace Mivovia.Tests;
 
-public class FollowTests : Play, IDisposable
+public class FollowTests : Play
 {
-    // Settings outlive a world, as in the game: the ones set here go back to their defaults.
-    public new void Dispose()
-    {
-        ConfigFile config = Chainloader.PluginInfos[Plugin.Guid].Instance.Config;
-        foreach (ConfigDefinition key in config.Keys) config[key].BoxedValue = config[key].DefaultValue;
-        base.Dispose();
-    }
-
     private static Player Me => Player.m_localPlayer;
     private static MivoviaNpc H(int i) => MivoviaNpc.All[i];
     private static float XZ(Component c, Vector3 p) => Utils.DistanceXZ(c.transform.position, p);

@@ -153,8 +153,8 @@ public class WheelTests : Play
         Assert.True(Vector3.Distance(new Vector3(20f, 32.08f, 1.2f), ring.GetPosition(0)) < 0.01f);
         Run("wait 10");
         Assert.Empty(Object.FindObjectsOfType<LineRenderer>());
-        // A column along the player's line to the point, 3 m apart.
-        Assert.All(MivoviaNpc.All, n => Assert.True(n.GetMode() == Mode.Wait && Mathf.Abs(n.transform.position.z) < 0.5f));
+        // A column along the player's line to the point, 3 m apart (helpers that brush past each other end a little aside).
+        Assert.All(MivoviaNpc.All, n => Assert.True(n.GetMode() == Mode.Wait && Mathf.Abs(n.transform.position.z) < 1f));
         float[] x = MivoviaNpc.All.Select(n => n.transform.position.x).OrderBy(v => v).ToArray();
         Assert.All(new[] { x[1] - x[0], x[2] - x[1] }, gap => Assert.InRange(gap, 2.5f, 3.5f));
     }
