@@ -250,7 +250,7 @@ public sealed class Commands
                 .Select(i => Localization.instance.Localize(i.m_shared.m_name)));
             m_out.WriteLine($"helper {npc.GetHelperName()} owner {npc.GetOwnerName()} mode {npc.GetMode()} filter '{npc.GetFilter()}'"
                 + $" status {npc.GetStatus()} at {P(npc.transform.position)} health {npc.GetHealth():0}/{npc.GetMaxHealth():0}"
-                + $" gear [{gear}] bag [{Items(npc.Bag)}]");
+                + $" gear [{gear}] bag [{Items(npc.Bag)}]" + (npc.InEmote() ? " emote " + npc.GetComponent<ZNetView>().GetZDO().GetString(ZDOVars.s_emote) : ""));
         }
         foreach (MivoviaGrave grave in MivoviaGrave.All)
             m_out.WriteLine($"grave {grave.GetHoverName()} at {P(grave.transform.position)}");

@@ -207,6 +207,7 @@ namespace Mivovia
         {
             base.Awake();
             m_npc = GetComponent<MivoviaNpc>();
+            m_idleSince = Time.time;
         }
 
         public void ResetState()

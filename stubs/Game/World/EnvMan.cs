@@ -21,7 +21,7 @@ public class EnvMan : MonoBehaviour
         {
             m_environments.Add(new EnvSetup { m_name = "Clear" });
             m_environments.Add(new EnvSetup { m_name = "Rain", m_isWet = true });
-            m_environments.Add(new EnvSetup { m_name = "Cold", m_isCold = true, m_isFreezingAtNight = true });
+            m_environments.Add(new EnvSetup { m_name = "Cold", m_isCold = true, m_isFreezing = true });
             m_environments.Add(new EnvSetup { m_name = "Snow", m_isCold = true, m_isFreezing = true });
         }
         m_current = m_environments[0];
