@@ -36,7 +36,7 @@ public sealed class Commands
             case "frames": Engine.Run(int.Parse(a[1])); break;
             case "wait": Engine.Run(Mathf.CeilToInt(F(a[1]) / Engine.StepSeconds)); break;
             case "spawn": Spawn(a); break;
-            case "give": Give(a[1], a.Length > 2 ? int.Parse(a[2]) : 1); break;
+            case "give": Give(a[1], a.Length > 2 ? int.Parse(a[2]) : 1, a.Length > 3 ? a[3] : null); break;
             case "use": Use(a[1]); break;
             case "state": State(); break;
             case "set": Set(a[1], string.Join(" ", a.Skip(2))); break;
@@ -89,10 +89,12 @@ public sealed class Commands
         m_out.WriteLine($"spawned {n} {a[1]}");
     }
 
-    private void Give(string item, int n)
+    // To the player, or into the bag of the helper named.
+    private void Give(string item, int n, string helper)
     {
         GameObject prefab = ObjectDB.instance.GetItemPrefab(item);
-        if (!prefab || !Me.GetInventory().AddItem(prefab, n)) m_out.WriteLine("cannot give " + item);
+        Inventory inv = helper == null ? Me.GetInventory() : MivoviaNpc.All.FirstOrDefault(h => h.GetHelperName() == helper)?.Bag;
+        if (!prefab || inv == null || !inv.AddItem(prefab, n)) m_out.WriteLine("cannot give " + item);
     }
 
     private static ItemDrop.ItemData Held(string item) =>
@@ -143,7 +145,12 @@ public sealed class Commands
 
     private static void Warp(float x, float z)
     {
-        Me.transform.position = new Vector3(x, Mathf.Max(World.GroundAt(x, z), ZoneSystem.instance.m_waterLevel), z);
+        float y = Mathf.Max(World.GroundAt(x, z), ZoneSystem.instance.m_waterLevel);
+        // Onto a ship's deck there, not under it.
+        if (Physics.Raycast(new Vector3(x, y + 20f, z), Vector3.down, out RaycastHit deck, 20f, LayerMask.GetMask("vehicle"), QueryTriggerInteraction.Ignore))
+            y = deck.point.y;
+        Me.AttachStop();
+        Me.transform.position = new Vector3(x, y, z);
         Engine.Step();
     }
 
@@ -210,7 +217,8 @@ public sealed class Commands
         else
         {
             Chair chair = UnityEngine.Object.FindObjectsOfType<Chair>()
-                .Where(c => Vector3.Distance(c.transform.position, Me.transform.position) < 2.5f).FirstOrDefault();
+                .Where(c => Vector3.Distance(c.transform.position, Me.transform.position) < 2.5f)
+                .OrderBy(c => Vector3.Distance(c.transform.position, Me.transform.position)).FirstOrDefault();
             if (chair) chair.Interact(Me, false, false);
             else Me.StartEmote("sit", false);
         }

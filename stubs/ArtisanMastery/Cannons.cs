@@ -141,11 +141,11 @@ public class CannonFireRoot : MonoBehaviour
         };
     }
 
-    // Ammo item "<name>_DO" fires the projectile prefab "<name>_projectile".
+    // Ammo item "<name>_DO" fires the game's one cannonball projectile; the item sets how hard it hits.
     private static AmmoProfile Profile(string name, float speed, float pitch) => new AmmoProfile
     {
         AmmoItemPrefabName = name + "_DO",
-        ProjectilePrefabName = name + "_projectile",
+        ProjectilePrefabName = "Cannonball_projectile",
         Speed = speed,
         PitchDegrees = pitch,
     };
