@@ -36,7 +36,7 @@ public sealed class Commands
             case "frames": Engine.Run(int.Parse(a[1])); break;
             case "wait": Engine.Run(Mathf.CeilToInt(F(a[1]) / Engine.StepSeconds)); break;
             case "spawn": Spawn(a); break;
-            case "give": Give(a[1], a.Length > 2 ? int.Parse(a[2]) : 1); break;
+            case "give": Give(a[1], a.Length > 2 ? int.Parse(a[2]) : 1, a.Length > 3 ? a[3] : null); break;
             case "use": Use(a[1]); break;
             case "state": State(); break;
             case "set": Set(a[1], string.Join(" ", a.Skip(2))); break;
@@ -90,10 +90,12 @@ public sealed class Commands
         m_out.WriteLine($"spawned {n} {a[1]}");
     }
 
-    private void Give(string item, int n)
+    // To the player, or into the bag of the helper named.
+    private void Give(string item, int n, string helper)
     {
         GameObject prefab = ObjectDB.instance.GetItemPrefab(item);
-        if (!prefab || !Me.GetInventory().AddItem(prefab, n)) m_out.WriteLine("cannot give " + item);
+        Inventory inv = helper == null ? Me.GetInventory() : MivoviaNpc.All.FirstOrDefault(h => h.GetHelperName() == helper)?.Bag;
+        if (!prefab || inv == null || !inv.AddItem(prefab, n)) m_out.WriteLine("cannot give " + item);
     }
 
     private static ItemDrop.ItemData Held(string item) =>
@@ -145,7 +147,12 @@ public sealed class Commands
     // On the ground (or the water), or at a height given, to fall onto whatever is below.
     private static void Warp(float x, float z, float? y)
     {
-        Me.transform.position = new Vector3(x, y ?? Mathf.Max(World.GroundAt(x, z), ZoneSystem.instance.m_waterLevel), z);
+        // Onto a ship's deck there, not under it, unless a height is given.
+        float ground = Mathf.Max(World.GroundAt(x, z), ZoneSystem.instance.m_waterLevel);
+        if (y == null && Physics.Raycast(new Vector3(x, ground + 20f, z), Vector3.down, out RaycastHit deck, 20f, LayerMask.GetMask("vehicle"), QueryTriggerInteraction.Ignore))
+            ground = deck.point.y;
+        Me.AttachStop();
+        Me.transform.position = new Vector3(x, y ?? ground, z);
         Engine.Step();
     }
 
@@ -212,7 +219,8 @@ public sealed class Commands
         else
         {
             Chair chair = UnityEngine.Object.FindObjectsOfType<Chair>()
-                .Where(c => Vector3.Distance(c.transform.position, Me.transform.position) < 2.5f).FirstOrDefault();
+                .Where(c => Vector3.Distance(c.transform.position, Me.transform.position) < 2.5f)
+                .OrderBy(c => Vector3.Distance(c.transform.position, Me.transform.position)).FirstOrDefault();
             if (chair) chair.Interact(Me, false, false);
             else Me.StartEmote("sit", false);
         }
@@ -252,7 +260,7 @@ public sealed class Commands
                 .Select(i => Localization.instance.Localize(i.m_shared.m_name)));
             m_out.WriteLine($"helper {npc.GetHelperName()} owner {npc.GetOwnerName()} mode {npc.GetMode()} filter '{npc.GetFilter()}'"
                 + $" status {npc.GetStatus()} at {P(npc.transform.position)} health {npc.GetHealth():0}/{npc.GetMaxHealth():0}"
-                + $" gear [{gear}] bag [{Items(npc.Bag)}]");
+                + $" gear [{gear}] bag [{Items(npc.Bag)}]" + (npc.InEmote() ? " emote " + npc.GetComponent<ZNetView>().GetZDO().GetString(ZDOVars.s_emote) : ""));
         }
         foreach (MivoviaGrave grave in MivoviaGrave.All)
             m_out.WriteLine($"grave {grave.GetHoverName()} at {P(grave.transform.position)}");
