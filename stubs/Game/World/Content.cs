@@ -38,12 +38,13 @@ public static class Content
 
     // ---- items ----
 
-    private static GameObject s_wood, s_stone, s_copperOre, s_leather, s_deerHide, s_trophyDeer, s_trophyBoar, s_meat, s_coins,
+    private static GameObject s_wood, s_fineWood, s_stone, s_copperOre, s_leather, s_deerHide, s_trophyDeer, s_trophyBoar, s_meat, s_coins,
         s_raspberry, s_blueberries, s_mushroom, s_bones, s_arrow, s_cryptKey, s_claws, s_trollFists, s_skeletonSword, s_unarmed;
 
     private static void BuildItems()
     {
         s_wood = Item("Wood", "Wood", ItemType.Material, 50, 2f);
+        s_fineWood = Item("FineWood", "Fine wood", ItemType.Material, 50, 2f);
         s_stone = Item("Stone", "Stone", ItemType.Material, 50, 2f);
         s_copperOre = Item("CopperOre", "Copper ore", ItemType.Material, 30, 10f);
         s_leather = Item("LeatherScraps", "Leather scraps", ItemType.Material, 50, 0.5f);
@@ -321,6 +322,21 @@ public static class Content
         trunk.m_health = 60f;
         trunk.m_logPrefab = log;
         trunk.m_stubPrefab = stub;
+
+        // A harder tree, for a better axe: its log gives fine wood.
+        GameObject birchLog = Prefab("Birch_log", "Default");
+        birchLog.AddComponent<Rigidbody>();
+        Box(birchLog, Vector3.zero, new Vector3(0.5f, 0.5f, 5f));
+        TreeLog birchWood = birchLog.AddComponent<TreeLog>();
+        birchWood.m_minToolTier = 2;
+        birchWood.m_dropWhenDestroyed = Drops(2, 2, Drop(s_fineWood, 3, 6), Drop(s_wood, 2, 4));
+        birchWood.m_dropWhenDestroyed.m_oneOfEach = true;
+
+        GameObject birch = Prefab("Birch1", "Default");
+        Box(birch, new Vector3(0f, 4f, 0f), new Vector3(0.6f, 8f, 0.6f));
+        TreeBase birchTrunk = birch.AddComponent<TreeBase>();
+        birchTrunk.m_minToolTier = 2;
+        birchTrunk.m_logPrefab = birchLog;
 
         GameObject rock = Prefab("Rock_4", "static_solid");
         Box(rock, new Vector3(0f, 1f, 0f), new Vector3(2.5f, 2f, 2.5f));
