@@ -373,6 +373,11 @@ public static class Content
         SpawnArea spawner = bones.AddComponent<SpawnArea>();
         spawner.m_prefab = s_skeleton;
         spawner.m_maxNear = 2;
+
+        // A dungeon's hall: a floor with a roof over it, spawned up where interiors are built.
+        GameObject hall = Prefab("Crypt_hall", "static_solid");
+        Box(hall, new Vector3(0f, -0.5f, 0f), new Vector3(40f, 1f, 40f));
+        Box(Child(hall, "roof", new Vector3(0f, 5f, 0f)), Vector3.zero, new Vector3(40f, 1f, 40f));
     }
 
     private static void Plant(string name, GameObject item, int amount, float respawnMinutes, float size)
