@@ -149,7 +149,7 @@ public class Character : MonoBehaviour, Hoverable
         Vector3 dir = m_moveDir;
         dir.y = 0f;
         if (dir.sqrMagnitude > 1f) dir.Normalize();
-        if (!CanMove()) dir = Vector3.zero;
+        if (!CanMove() || ShutDoorAhead(dir, speed * dt)) dir = Vector3.zero;
         Vector3 vel = m_body.linearVelocity;
         // In the air the body keeps its momentum.
         if (IsOnGround() || swimming)
@@ -161,6 +161,17 @@ public class Character : MonoBehaviour, Hoverable
         float floatY = WaterLevel() - m_swimDepth;
         if (transform.position.y < floatY) vel.y = Mathf.Clamp((floatY - transform.position.y) * 5f, 0f, 3f) - Physics.gravity.y * dt;
         m_body.linearVelocity = vel;
+    }
+
+    // Walls are left to the paths, but a shut door's leaf stops whoever walks into it.
+    private bool ShutDoorAhead(Vector3 dir, float step)
+    {
+        if (dir.sqrMagnitude < 0.0001f) return false;
+        foreach (RaycastHit hit in Physics.RaycastAll(transform.position + Vector3.up * 0.5f, dir, GetRadius() + step, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
+        {
+            if (hit.collider.GetComponentInParent<Door>()) return true;
+        }
+        return false;
     }
 
     private void UpdateRotation(float dt)
