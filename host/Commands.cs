@@ -48,7 +48,7 @@ public sealed class Commands
             case "craft": Craft(a[1]); break;
             case "equip": Me.EquipItem(Held(a[1])); Engine.Step(); break;
             case "walk": Walk(new Vector3(F(a[1]), 0f, F(a[2]))); break;
-            case "warp": Warp(F(a[1]), F(a[2])); break;
+            case "warp": Warp(F(a[1]), F(a[2]), a.Length > 3 ? F(a[3]) : (float?)null); break;
             case "look": Me.SetLookDir(new Vector3(F(a[1]), F(a[2]), F(a[3])) - Me.GetHeadPoint()); Engine.Step(); break;
             case "key": Input.Tap(Key(a[1])); Engine.Step(); break;
             case "hold": Input.SetKey(Key(a[1]), true); Engine.Step(); break;
@@ -86,7 +86,13 @@ public sealed class Commands
         float x = F(a[2]), z = F(a[3]);
         float y = a.Length > 4 ? F(a[4]) : World.GroundAt(x, z);
         int n = a.Length > 5 ? int.Parse(a[5]) : 1;
-        for (int i = 0; i < n; i++) UnityEngine.Object.Instantiate(prefab, new Vector3(x + i, y, z), Quaternion.identity);
+        for (int i = 0; i < n; i++)
+        {
+            GameObject go = UnityEngine.Object.Instantiate(prefab, new Vector3(x + i, y, z), Quaternion.identity);
+            // A piece players build comes out as the player's own, as if placed with a hammer.
+            Piece piece = go.GetComponent<Piece>();
+            if (piece && piece.m_resources.Length > 0) piece.SetCreator(Me.GetPlayerID());
+        }
         m_out.WriteLine($"spawned {n} {a[1]}");
     }
 
@@ -96,12 +102,15 @@ public sealed class Commands
         if (!prefab || !Me.GetInventory().AddItem(prefab, n)) m_out.WriteLine("cannot give " + item);
     }
 
-    // Straight into a helper's bag (by name), as the player would move it there on the bag screen.
-    private void Bag(string helper, string item, int n)
+    // Straight into a helper's bag (by name) or the nearest chest of a prefab, as the player would move it there on
+    // the inventory screen.
+    private void Bag(string holder, string item, int n)
     {
-        MivoviaNpc npc = MivoviaNpc.All.FirstOrDefault(h => h.GetHelperName() == helper);
+        Inventory inv = MivoviaNpc.All.FirstOrDefault(h => h.GetHelperName() == holder)?.Bag
+            ?? UnityEngine.Object.FindObjectsOfType<Container>().Where(c => Utils.GetPrefabName(c.gameObject) == holder)
+                .OrderBy(c => Vector3.Distance(c.transform.position, Me.transform.position)).FirstOrDefault()?.GetInventory();
         GameObject prefab = ObjectDB.instance.GetItemPrefab(item);
-        if (!npc || npc.Bag == null || !prefab || !npc.Bag.AddItem(prefab, n)) m_out.WriteLine($"cannot put {item} in {helper}'s bag");
+        if (inv == null || !prefab || !inv.AddItem(prefab, n)) m_out.WriteLine($"cannot put {item} in {holder}");
         Engine.Step();
     }
 
@@ -151,9 +160,10 @@ public sealed class Commands
         Engine.Step();
     }
 
-    private static void Warp(float x, float z)
+    // To the ground, or to the given height (a floor up in a dungeon).
+    private static void Warp(float x, float z, float? y)
     {
-        Me.transform.position = new Vector3(x, Mathf.Max(World.GroundAt(x, z), ZoneSystem.instance.m_waterLevel), z);
+        Me.transform.position = new Vector3(x, y ?? Mathf.Max(World.GroundAt(x, z), ZoneSystem.instance.m_waterLevel), z);
         Engine.Step();
     }
 
