@@ -32,7 +32,7 @@ public class DungeonTests : Play
     [Fact]
     public void ClearingKillsWhatItCanWalkToBreaksBonePilesAndCheers()
     {
-        Hall("bag HELPER SwordIron", "spawn Skeleton 6 12 4000", "spawn Greydwarf -6 14 4000", "spawn BonePileSpawner -8 10 4000",
+        Hall("bag HELPER SwordIron", "spawn Skeleton -4 12 4000", "spawn Greydwarf -6 14 4000", "spawn BonePileSpawner -8 10 4000",
             "spawn Skeleton 0 6 4005.5");
         string seen = Order(7) + Run("wait 40");
         Assert.Contains(Said("$mivovia_say_cleared"), seen);
@@ -49,31 +49,30 @@ public class DungeonTests : Play
     [Fact]
     public void LootingOpensTheDoorEmptiesDungeonChestsAndLeavesPlayersChests()
     {
-        Hall("spawn wood_door 0 8 4000", "spawn TreasureChest_meadows 0 12 4000", "spawn piece_chest_wood 4 4 4000",
-            "bag piece_chest_wood Coins 20", "spawn Pot_Ceramic -4 4 4000", "spawn Coins -4 -4 4000", "spawn Wood 4 -4 4000");
+        // Stone is on the ignore list by default: it stays in the chest and on the floor.
+        Hall("spawn wood_door 0 8 4000", "spawn TreasureChest_meadows 0 12 4000", "bag TreasureChest_meadows Stone 5",
+            "spawn piece_chest_wood 4 4 4000", "bag piece_chest_wood Coins 20", "spawn Pot_Ceramic -4 4 4000",
+            "spawn Coins -4 -4 4000", "spawn Stone 4 -4 4000");
         Container chest = Chest("TreasureChest");
-        string keep = chest.GetInventory().GetAllItems()[0].m_dropPrefab.name;
-        int taken = chest.GetInventory().GetAllItems().Where(i => i.m_dropPrefab.name != keep).Sum(i => i.m_stack);
-        With("Dungeon.LootIgnore", "Wood," + keep, "Stone,Wood,Flint,Resin,Grausten", () =>
+        int taken = chest.GetInventory().GetAllItems().Where(i => i.m_dropPrefab.name != "Stone").Sum(i => i.m_stack);
+        string seen = Order(8);
+        bool opened = false;
+        for (int i = 0; i < 30; i++)
         {
-            string seen = Order(8);
-            bool opened = false;
-            for (int i = 0; i < 30; i++)
-            {
-                seen += Run("wait 1");
-                opened |= TheDoor.GetState() != 0;
-            }
-            Assert.True(opened);
-            Assert.Equal(0, TheDoor.GetState());
-            Assert.Contains(Said("$mivovia_say_looted"), seen);
-            Assert.Equal(Mode.Follow, Helper.GetMode());
-            Assert.NotEmpty(chest.GetInventory().GetAllItems());
-            Assert.All(chest.GetInventory().GetAllItems(), i => Assert.Equal(keep, i.m_dropPrefab.name));
-            Assert.True(Helper.Bag.GetAllItems().Sum(i => i.m_stack) >= taken + 1);
-            Assert.Equal(20, Chest("piece_chest_wood").GetInventory().CountItems("$item_coins"));
-            Assert.Empty(Object.FindObjectsOfType<Destructible>());
-            Assert.Equal("Wood(Clone)", Object.FindObjectsOfType<ItemDrop>().Single().name);
-        });
+            seen += Run("wait 1");
+            opened |= TheDoor.GetState() != 0;
+        }
+        Assert.True(opened);
+        Assert.Equal(0, TheDoor.GetState());
+        Assert.Contains(Said("$mivovia_say_looted"), seen);
+        Assert.Equal(Mode.Follow, Helper.GetMode());
+        Assert.Equal(5, chest.GetInventory().CountItems("$item_stone"));
+        Assert.Single(chest.GetInventory().GetAllItems());
+        Assert.Equal(0, Helper.Bag.CountItems("$item_stone"));
+        Assert.True(Helper.Bag.GetAllItems().Sum(i => i.m_stack) >= taken + 1);
+        Assert.Equal(20, Chest("piece_chest_wood").GetInventory().CountItems("$item_coins"));
+        Assert.Empty(Object.FindObjectsOfType<Destructible>());
+        Assert.Equal("Stone(Clone)", Object.FindObjectsOfType<ItemDrop>().Single().name);
     }
 
     [Fact]
