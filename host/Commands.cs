@@ -86,16 +86,27 @@ public sealed class Commands
         float x = F(a[2]), z = F(a[3]);
         float y = a.Length > 4 ? F(a[4]) : World.GroundAt(x, z);
         int n = a.Length > 5 ? int.Parse(a[5]) : 1;
-        for (int i = 0; i < n; i++) UnityEngine.Object.Instantiate(prefab, new Vector3(x + i, y, z), Quaternion.identity);
+        for (int i = 0; i < n; i++)
+        {
+            GameObject go = UnityEngine.Object.Instantiate(prefab, new Vector3(x + i, y, z), Quaternion.identity);
+            // A piece players build comes out as the player's own, as if placed with a hammer.
+            Piece piece = go.GetComponent<Piece>();
+            if (piece && piece.m_resources.Length > 0) piece.SetCreator(Me.GetPlayerID());
+        }
         m_out.WriteLine($"spawned {n} {a[1]}");
     }
 
     // To the player, or into the bag of the helper named.
-    private void Give(string item, int n, string helper)
+    // To the player, or straight into a helper's bag (by name) or the nearest chest of a prefab, as the player would move it
+    // there on the inventory screen.
+    private void Give(string item, int n, string holder)
     {
+        Inventory inv = holder == null ? Me.GetInventory() : MivoviaNpc.All.FirstOrDefault(h => h.GetHelperName() == holder)?.Bag
+            ?? UnityEngine.Object.FindObjectsOfType<Container>().Where(c => Utils.GetPrefabName(c.gameObject) == holder)
+                .OrderBy(c => Vector3.Distance(c.transform.position, Me.transform.position)).FirstOrDefault()?.GetInventory();
         GameObject prefab = ObjectDB.instance.GetItemPrefab(item);
-        Inventory inv = helper == null ? Me.GetInventory() : MivoviaNpc.All.FirstOrDefault(h => h.GetHelperName() == helper)?.Bag;
-        if (!prefab || inv == null || !inv.AddItem(prefab, n)) m_out.WriteLine("cannot give " + item);
+        if (inv == null || !prefab || !inv.AddItem(prefab, n)) m_out.WriteLine("cannot give " + item);
+        Engine.Step();
     }
 
     private static ItemDrop.ItemData Held(string item) =>
