@@ -37,6 +37,7 @@ public sealed class Commands
             case "wait": Engine.Run(Mathf.CeilToInt(F(a[1]) / Engine.StepSeconds)); break;
             case "spawn": Spawn(a); break;
             case "give": Give(a[1], a.Length > 2 ? int.Parse(a[2]) : 1); break;
+            case "bag": Bag(a[1], a[2], a.Length > 3 ? int.Parse(a[3]) : 1); break;
             case "use": Use(a[1]); break;
             case "state": State(); break;
             case "set": Set(a[1], string.Join(" ", a.Skip(2))); break;
@@ -93,6 +94,15 @@ public sealed class Commands
     {
         GameObject prefab = ObjectDB.instance.GetItemPrefab(item);
         if (!prefab || !Me.GetInventory().AddItem(prefab, n)) m_out.WriteLine("cannot give " + item);
+    }
+
+    // Into a helper's bag (its Container), as if dragged there from the player's inventory screen.
+    private void Bag(string helper, string item, int n)
+    {
+        MivoviaNpc npc = MivoviaNpc.All.FirstOrDefault(h => h.GetHelperName() == helper);
+        GameObject prefab = ObjectDB.instance.GetItemPrefab(item);
+        if (!npc || npc.Bag == null || !prefab || !npc.Bag.AddItem(prefab, n)) m_out.WriteLine($"cannot put {item} in {helper}'s bag");
+        Engine.Step();
     }
 
     private static ItemDrop.ItemData Held(string item) =>
