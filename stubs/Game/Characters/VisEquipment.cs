@@ -28,8 +28,23 @@ public class VisEquipment : MonoBehaviour
     public void SetHairItem(int hash) => m_hairItem = hash;
     public void SetBeardItem(int hash) => m_beardItem = hash;
 
-    public void SetRightItem(string name) => m_rightItem = name;
-    public void SetLeftItem(string name) => m_leftItem = name;
+    private GameObject m_rightModel, m_leftModel;
+
+    public void SetRightItem(string name) => m_rightItem = Attach(name, m_rightItem, ref m_rightModel);
+    public void SetLeftItem(string name) => m_leftItem = Attach(name, m_leftItem, ref m_leftModel);
+
+    // A held item whose prefab has a model to show in hand (a child named "attach") gets a copy
+    // of it on the body, so parts of the model that follow the wielder (a crossbow's bolt) live.
+    private string Attach(string name, string was, ref GameObject model)
+    {
+        if (name == was) return name;
+        if (model) Destroy(model);
+        GameObject prefab = name != "" && ObjectDB.instance ? ObjectDB.instance.GetItemPrefab(name) : null;
+        Transform attach = prefab ? prefab.transform.Find("attach") : null;
+        model = attach ? Instantiate(attach.gameObject, transform, false) : null;
+        return name;
+    }
+
     public void SetChestItem(string name) => m_chestItem = name;
     public void SetLegItem(string name) => m_legItem = name;
     public void SetHelmetItem(string name) => m_helmetItem = name;

@@ -66,8 +66,10 @@ public static class Content
         // Tools and weapons: tool tiers decide which trees and rocks they can work.
         Weapon("AxeStone", "Stone axe", ItemType.OneHandedWeapon, Skills.SkillType.Axes, 2f, new HitData.DamageTypes { m_slash = 10f, m_chop = 20f });
         Weapon("AxeBronze", "Bronze axe", ItemType.OneHandedWeapon, Skills.SkillType.Axes, 2f, new HitData.DamageTypes { m_slash = 20f, m_chop = 40f }, 2);
-        Weapon("PickaxeAntler", "Antler pickaxe", ItemType.TwoHandedWeapon, Skills.SkillType.Pickaxes, 2f, new HitData.DamageTypes { m_pierce = 10f, m_pickaxe = 20f }, 1);
-        Weapon("PickaxeIron", "Iron pickaxe", ItemType.TwoHandedWeapon, Skills.SkillType.Pickaxes, 2f, new HitData.DamageTypes { m_pierce = 20f, m_pickaxe = 40f }, 3);
+        // A pickaxe that strikes bare ground digs a hole there.
+        GameObject dig = Prefab("TerrainDig", "Default");
+        Shared(Weapon("PickaxeAntler", "Antler pickaxe", ItemType.TwoHandedWeapon, Skills.SkillType.Pickaxes, 2f, new HitData.DamageTypes { m_pierce = 10f, m_pickaxe = 20f }, 1)).m_attack.m_spawnOnHitTerrain = dig;
+        Shared(Weapon("PickaxeIron", "Iron pickaxe", ItemType.TwoHandedWeapon, Skills.SkillType.Pickaxes, 2f, new HitData.DamageTypes { m_pierce = 20f, m_pickaxe = 40f }, 3)).m_attack.m_spawnOnHitTerrain = dig;
         Weapon("SwordIron", "Iron sword", ItemType.OneHandedWeapon, Skills.SkillType.Swords, 2.2f, new HitData.DamageTypes { m_slash = 55f }, 2);
         Weapon("Club", "Club", ItemType.OneHandedWeapon, Skills.SkillType.Clubs, 2f, new HitData.DamageTypes { m_blunt = 12f });
 
@@ -83,12 +85,18 @@ public static class Content
         bowAttack.m_bowDraw = true;
         bowAttack.m_drawDurationMin = 1.2f;
         bowAttack.m_drawAnimationState = "bow_aim";
+        Shared(Ammo("ArrowFire", "Fire arrow", "$ammo_arrows", 11f, Shared(s_arrow).m_attack.m_attackProjectile)).m_damages.m_fire = 22f;
 
         Ammo("BoltBone", "Bone bolt", "$ammo_bolts", 32f, Projectile("bolt_projectile", 2f));
         Attack crossbow = Ranged("Crossbow", "Crossbow", ItemType.TwoHandedWeapon, Skills.SkillType.Crossbows, "$ammo_bolts", 40f, 80f, 1, 0f).m_attack;
         crossbow.m_requiresReload = true;
         crossbow.m_reloadTime = 3f;
         crossbow.m_reloadAnimation = "reload_crossbow";
+        // The model in hand shows a bolt on the string while loaded.
+        GameObject model = Child(Find("Crossbow"), "attach", Vector3.zero);
+        WeaponLoadState load = model.AddComponent<WeaponLoadState>();
+        load.m_loaded = Child(model, "loaded", Vector3.zero);
+        load.m_unloaded = Child(model, "unloaded", Vector3.zero);
 
         // A gun fires a fan of shot, or one slug (which the loaded barrels tell, Gunsmith-style).
         Ammo("BlunderbussShot", "Blunderbuss shot", "$ammo_blunderbuss", 12f, Projectile("shot_projectile", 9.81f));
@@ -244,8 +252,10 @@ public static class Content
 
         Monster("Greydwarf", "Greydwarf", 40f, Character.Faction.ForestMonsters, 1.5f, s_claws,
             new CharacterDrop.Drop { m_prefab = s_stone, m_amountMin = 1, m_amountMax = 2 });
+        // Its hide shrugs off fire.
         Monster("Troll", "Troll", 600f, Character.Faction.ForestMonsters, 4f, s_trollFists,
-            new CharacterDrop.Drop { m_prefab = s_coins, m_amountMin = 20, m_amountMax = 40 });
+            new CharacterDrop.Drop { m_prefab = s_coins, m_amountMin = 20, m_amountMax = 40 })
+            .GetComponent<Character>().m_damageModifiers.m_fire = HitData.DamageModifier.VeryResistant;
         s_skeleton = Monster("Skeleton", "Skeleton", 30f, Character.Faction.Undead, 1.8f, s_skeletonSword,
             new CharacterDrop.Drop { m_prefab = s_bones, m_amountMin = 1, m_amountMax = 2 });
     }
