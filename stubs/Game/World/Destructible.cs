@@ -24,16 +24,9 @@ public class Destructible : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]    // Harmony patches it; an inlined copy would skip the patch
     public void Damage(HitData hit)
     {
-        if (!m_nview || !m_nview.IsValid()) return;
-        m_hitEffect.Create(hit.m_point, Quaternion.identity, transform);
         float damage = m_destructibleType == DestructibleType.Tree ? hit.m_damage.m_chop
             : m_destructibleType == DestructibleType.Rock ? hit.m_damage.m_pickaxe : hit.m_damage.GetTotalDamage();
-        if (hit.m_toolTier < m_minToolTier || damage <= 0f) return;
-
-        ZDO zdo = m_nview.GetZDO();
-        float health = zdo.GetFloat(TreeBase.s_health, m_health) - damage;
-        zdo.Set(TreeBase.s_health, health);
-        if (health > 0f) return;
+        if (!TreeBase.Wear(m_nview, m_hitEffect, hit, m_minToolTier, damage, m_health)) return;
 
         m_destroyedEffect.Create(transform.position, transform.rotation, null);
         if (m_spawnWhenDestroyed) Instantiate(m_spawnWhenDestroyed, transform.position, transform.rotation);

@@ -20,14 +20,7 @@ public class MineRock : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]    // Harmony patches it; an inlined copy would skip the patch
     public void Damage(HitData hit)
     {
-        if (!m_nview || !m_nview.IsValid()) return;
-        m_hitEffect.Create(hit.m_point, Quaternion.identity, transform);
-        if (hit.m_toolTier < m_minToolTier || hit.m_damage.m_pickaxe <= 0f) return;
-
-        ZDO zdo = m_nview.GetZDO();
-        float health = zdo.GetFloat(TreeBase.s_health, m_health) - hit.m_damage.m_pickaxe;
-        zdo.Set(TreeBase.s_health, health);
-        if (health > 0f) return;
+        if (!TreeBase.Wear(m_nview, m_hitEffect, hit, m_minToolTier, hit.m_damage.m_pickaxe, m_health)) return;
 
         m_destroyedEffect.Create(transform.position, transform.rotation, null);
         m_dropItems.Drop(transform.position, 1f);

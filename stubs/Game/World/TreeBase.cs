@@ -16,6 +16,20 @@ public class TreeBase : MonoBehaviour
 
     private ZNetView m_nview;
 
+    // The wear every resource takes: a blow from a good enough tool with damage of the kind it takes lowers the health kept
+    // on its ZDO. True once that health is gone.
+    internal static bool Wear(ZNetView nview, EffectList hitEffect, HitData hit, int minToolTier, float damage, float maxHealth)
+    {
+        if (!nview || !nview.IsValid()) return false;
+        hitEffect.Create(hit.m_point, Quaternion.identity, nview.transform);
+        if (hit.m_toolTier < minToolTier || damage <= 0f) return false;
+
+        ZDO zdo = nview.GetZDO();
+        float health = zdo.GetFloat(s_health, maxHealth) - damage;
+        zdo.Set(s_health, health);
+        return health <= 0f;
+    }
+
     private void Awake()
     {
         m_nview = GetComponent<ZNetView>();
@@ -25,14 +39,7 @@ public class TreeBase : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]    // Harmony patches it; an inlined copy would skip the patch
     public void Damage(HitData hit)
     {
-        if (!m_nview || !m_nview.IsValid()) return;
-        m_hitEffect.Create(hit.m_point, Quaternion.identity, transform);
-        if (hit.m_toolTier < m_minToolTier || hit.m_damage.m_chop <= 0f) return;
-
-        ZDO zdo = m_nview.GetZDO();
-        float health = zdo.GetFloat(s_health, m_health) - hit.m_damage.m_chop;
-        zdo.Set(s_health, health);
-        if (health > 0f) return;
+        if (!Wear(m_nview, m_hitEffect, hit, m_minToolTier, hit.m_damage.m_chop, m_health)) return;
 
         Vector3 pos = transform.position;
         m_destroyedEffect.Create(pos, transform.rotation, null);
