@@ -135,7 +135,10 @@ public class TogetherTests : Play
         Assert.DoesNotContain("message:", Run("wait 1"));
         Server("state", "hit " + name + " 100000");
         Until("message: " + L("$mivovia_died", name));
-        lock (m_heard) Assert.Equal(2, Regex.Matches(m_heard.ToString(), "^helper ", RegexOptions.Multiline).Count);
+        // The server's second state (it reaches this process's reader a little later) lists the one helper again.
+        int Listed() { lock (m_heard) return Regex.Matches(m_heard.ToString(), "^helper ", RegexOptions.Multiline).Count; }
+        for (var clock = Stopwatch.StartNew(); Listed() < 2 && clock.Elapsed.TotalSeconds < 30;) Run("frames 5");
+        Assert.Equal(2, Listed());
         Until($"pin Death {name} at", "frames 5", "state");
 
         // Revived on the server by its player: the grave's pin gives way to the helper's again.
