@@ -335,10 +335,10 @@ internal static class Gear
         {
             changed |= npc.EquipItem(weapon, false);
         }
-        else if (weapon == null && role == Role.Combat && npc.Right != null)
+        else if (weapon == null && role == Role.Combat && (npc.Right != null || npc.Left?.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Bow))
         {
-            // Unarmed: the tool goes back in the bag.
-            npc.UnequipItem(npc.Right, false);
+            // Unarmed: the tool, or a bow in the left hand, goes back in the bag.
+            npc.UnequipItem(npc.Right ?? npc.Left, false);
             changed = true;
         }
         if (role == Role.Ranged && weapon != null)

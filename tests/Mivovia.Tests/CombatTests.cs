@@ -118,6 +118,10 @@ public class CombatTests : Play
         string seen = Run("wait 6");
         Assert.True(troll.GetHealth() < 600f);
         Assert.Contains(Localization.instance.Localize("$mivovia_say_noammo"), seen);
+        // Then the bow goes back in the bag and the fists come out.
+        float health = troll.GetHealth();
+        Assert.Contains("gear []", Run("wait 6", "state"));
+        Assert.True(troll.GetHealth() < health);
     }
 
     [Theory]
