@@ -30,6 +30,20 @@ public sealed class Commands
     {
         string[] a = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         if (a.Length == 0 || a[0].StartsWith("#")) return true;
+        // A mistyped line (an argument missing, no such setting, a value it cannot take) is answered, and the world goes on.
+        try
+        {
+            return Run(line, a);
+        }
+        catch (Exception e) when (e is IndexOutOfRangeException or KeyNotFoundException or FormatException or ArgumentException)
+        {
+            m_out.WriteLine($"cannot run '{line}': {e.Message}");
+            return true;
+        }
+    }
+
+    private bool Run(string line, string[] a)
+    {
         switch (a[0])
         {
             case "quit": return false;

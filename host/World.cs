@@ -1,6 +1,8 @@
 // The loader's and the game's part: plug-ins load once per process, then worlds start and are left in the same process.
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
 using BepInEx;
 using BepInEx.Bootstrap;
 using UnityEngine;
@@ -26,9 +28,14 @@ public static class World
         s_loaded = true;
         if (configDir != null) Paths.ConfigPath = configDir;
         Load(typeof(Mivovia.Plugin));
-        if (with.Contains("artisan")) Load(typeof(Artisan_Mastery.ArtisanPlugin));
-        if (with.Contains("shanties")) Load(typeof(Shanties.ShantiesPlugin));
+        if (with.Contains("artisan")) Load(Mod("ArtisanMastery", "Artisan_Mastery.ArtisanPlugin"));
+        if (with.Contains("shanties")) Load(Mod("Shanties", "Shanties.ShantiesPlugin"));
     }
+
+    // A mod's assembly is loaded only when asked for, from the host's own folder, as a loader finds it among its plug-ins:
+    // without it, nothing of it is there for the plug-in to find by name.
+    private static Type Mod(string assembly, string plugin) =>
+        Assembly.LoadFrom(Path.Combine(Path.GetDirectoryName(typeof(World).Assembly.Location), assembly + ".dll")).GetType(plugin, true);
 
     private static void Load(Type plugin) => Chainloader.Load(plugin, new GameObject(plugin.Name));
 

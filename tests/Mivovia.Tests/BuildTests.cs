@@ -31,4 +31,12 @@ public class BuildTests : Play
         Assert.Single(MivoviaNpc.All);
         Assert.Contains("inventory: " + Localization.instance.Localize(Prefabs.HornToken) + " x1", seen);
     }
+
+    [Fact]
+    public void AMistypedLineIsAnsweredAndTheWorldGoesOn()
+    {
+        string seen = Run("use", "set Helpers.Immortal true", "set Life.Chatter maybe", "give Mivovia_Horn", "use Mivovia_Horn");
+        Assert.Equal(3, seen.Split('\n').Count(l => l.StartsWith("cannot run '")));
+        Assert.Single(MivoviaNpc.All);
+    }
 }

@@ -150,6 +150,7 @@ public class ShipTests : Play
         Assert.Contains("says: " + L("$mivovia_say_aboard"), seen);
         Assert.DoesNotContain(L("$mivovia_say_cannons"), seen);
         Assert.Contains("Stone cannonball x5", seen);
+        Assert.DoesNotContain("Artisan Mastery found", seen);
     }
 
     [Fact]
