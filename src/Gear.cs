@@ -156,8 +156,8 @@ internal static class Gear
         string[] loaded = LoadedBarrels(item);
         if (loaded.Length != 0)
         {
-            // Only the first loaded barrel decides.
-            return loaded[0] != SlugPrefab;
+            // Only the first loaded barrel decides, by its class.
+            return loaded[0].Split(':')[0] != SlugPrefab;
         }
         // With no bag there is no ammo, the name is empty, and a multi-projectile gun counts as a
         // shotgun.

@@ -277,13 +277,13 @@ internal static class Ships
         var mid = boxT.TransformPoint(center);
         var spots = new List<Vector3>();
         // Grid is inset 0.4m from the float box edges with 0.5m steps. A 3m-wide box gives x =
-        // -1.1, -0.6, -0.1, 0.4, 0.9.
+        // -1.1, -0.6, -0.1, 0.4, 0.9 from its centre.
         for (float x = -size.x * 0.5f + 0.4f; x <= size.x * 0.5f - 0.4f; x += 0.5f)
         {
             for (float z = -size.z * 0.5f + 0.4f; z <= size.z * 0.5f - 0.4f; z += 0.5f)
             {
                 // Rays start 5m above the box centre height and reach 10m down.
-                var from = boxT.TransformPoint(new Vector3(x, center.y, z)) + Vector3.up * 5f;
+                var from = boxT.TransformPoint(new Vector3(center.x + x, center.y, center.z + z)) + Vector3.up * 5f;
                 float top = float.MinValue;
                 foreach (var hit in Physics.RaycastAll(from, Vector3.down, 10f, s_solidMask, QueryTriggerInteraction.Ignore))
                 {

@@ -155,6 +155,7 @@ public class CombatTests : Play
     [InlineData("BlunderbussSlug", null, true)]
     [InlineData("BlunderbussShot BlunderbussSlug", null, false)]
     [InlineData("BlunderbussShot", "BlunderbussSlug", true)]
+    [InlineData("BlunderbussShot", "BlunderbussSlug:1;BlunderbussShot:1", true)]
     public void ShotMakesAShotgunASlugARifle(string ammo, string barrels, bool firesFar)
     {
         Summon(ammo.Split(' ').Select(a => a + " 5").Prepend("Blunderbuss").ToArray());
