@@ -234,9 +234,9 @@ internal static class Cfg
         s_formationShape = ConfigSync.Bind("Formation", "Shape", FormationShape.Free,
             "Строй", "Как ваши хускарлы идут за вами в режиме «За мной»: дугой позади, клином, колонной по вашим следам, кольцом вокруг вас или свободно (без строя, просто рядом, как раньше, но не ближе заданного расстояния). Строй поворачивается по направлению вашего движения, а не камеры. Где место в строю занято деревом, стеной или водой, хускарл идёт по вашим следам. Меняется и на колесе приказов: «Строй». Действует на хускарлов, которые идут за вами, и по приказу «Идите туда».",
             synced: false);
-        s_formationSpacing = ConfigSync.Bind("Formation", "Spacing", 3f,
+        s_formationSpacing = ConfigSync.Bind("Formation", "Spacing", Formation.DefaultSpacing,
             "Расстояние в строю, м", "Сколько метров между соседями в строю и от вас до ближайших хускарлов. В свободном строю — как близко они подходят к вам и друг к другу. Меняется и на колесе приказов: «Строй» → «Расстояние».",
-            synced: false, range: Range(1.5f, 8f));
+            synced: false, range: Range(Formation.MinSpacing, Formation.MaxSpacing));
 
         // Subscribes to the whole file, so Changed fires for every entry in it, synced or local,
         // including writes made through SetFormationShape and SetFormationSpacing.
@@ -300,7 +300,7 @@ internal static class Cfg
     /// SetFormationSpacing stores the value unclamped. This read limits it to 1.5..8, so storing 10
     /// reads back as 8.
     /// </summary>
-    public static float FormationSpacing => Math.Max(1.5f, Math.Min(8f, s_formationSpacing.Value));
+    public static float FormationSpacing => Math.Max(Formation.MinSpacing, Math.Min(Formation.MaxSpacing, s_formationSpacing.Value));
 
     public static void SetFormationShape(FormationShape shape) => s_formationShape.Value = shape;
     /// <summary>

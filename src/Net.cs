@@ -107,7 +107,7 @@ internal static class Net
             case 1:
                 // The horn is spent only once the server confirms a summon; recalls and the
                 // all-dead answer leave it in the bag.
-                p.GetInventory().RemoveItem("$item_mivovia_horn", 1);
+                p.GetInventory().RemoveItem(Prefabs.HornToken, 1);
                 p.Message(MessageHud.MessageType.Center, Localization.instance.Localize("$mivovia_summoned"));
                 break;
             case 2:
