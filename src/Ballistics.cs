@@ -12,8 +12,8 @@ namespace Mivovia
         /// Each pass leads the target by the flight time to the previous guess, refining the aim
         /// point.
         /// </summary>
-        private const int StepsTaken = 2;
-        private const float OneThrow = 0.7853982f;
+        private const int LeadPasses = 2;
+        private const float FortyFiveDegrees = 0.7853982f;
 
         /// <returns>
         /// A unit vector to throw along: the lowest arc that reaches the led
@@ -27,7 +27,7 @@ namespace Mivovia
             tv.y = 0.0f;
 
             Vector3 point = target.GetCenterPoint();
-            for (int i = 0; i < StepsTaken; i++)
+            for (int i = 0; i < LeadPasses; i++)
             {
                 // speed must be non-zero.
                 float time = Vector3.Distance(from, point) / speed;
@@ -53,7 +53,7 @@ namespace Mivovia
             float root = v2 * v2 - gravity
                 * (gravity * dist * dist + 2.0f * dy * v2);
             float angle = root < 0.0f
-                ? OneThrow
+                ? FortyFiveDegrees
                 : Mathf.Atan((v2 - Mathf.Sqrt(root)) / (gravity * dist));
 
             Vector3 direction = flat / dist;

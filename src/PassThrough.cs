@@ -11,7 +11,7 @@ internal static class PassThrough
     const float Touching = 1.5f;
     const float MaxVerticalGap = 1.6f;
     const float BlockedDot = 0.45f;
-    const float SlowWhenOver = 1.2f;
+    const float MaxPushSpeed = 1.2f;
     const float Linger = 0.5f;
     const float Forget = 4f;
 
@@ -30,7 +30,7 @@ internal static class PassThrough
         if (!me) return;
         float dt = Time.deltaTime;
         Vector3 move = p.GetMoveDir(); move.y = 0f;
-        Vector3 intent = p.GetVelocity(); intent.y = 0f;
+        Vector3 velocity = p.GetVelocity(); velocity.y = 0f;
         bool enabled = Cfg.PassThrough;
         foreach (MivoviaNpc h in MivoviaNpc.All)
         {
@@ -58,7 +58,7 @@ internal static class PassThrough
             // Pushing means within 1.5 m across and 1.6 m up or down, steering input held, facing
             // the helper within about 63° (dot 0.45), and moving slower than 1.2 m/s.
             bool pushing = enabled && dist < Touching && dy < MaxVerticalGap && move.sqrMagnitude > 0.01f &&
-                           Vector3.Dot(move.normalized, to / Mathf.Max(dist, 0.01f)) > BlockedDot && intent.magnitude < SlowWhenOver;
+                           Vector3.Dot(move.normalized, to / Mathf.Max(dist, 0.01f)) > BlockedDot && velocity.magnitude < MaxPushSpeed;
             // Blocked time only grows while pushing every frame; any frame without it resets it to
             // zero.
             pair.Blocked = pushing ? pair.Blocked + dt : 0f;
