@@ -10,7 +10,7 @@ namespace Mivovia;
 /// <summary>
 /// Ship cannons left to Mivovias.
 ///
-/// Artisan Mastery already knows everything a crewwork needs: where the
+/// Artisan Mastery already knows everything a gun crew needs: where the
 /// muzzle is, which directions are legal, which ammo fits and how a ball
 /// flies. Its interacts are found as components that carry a CannonFireRoot,
 /// so Mivovia.Cannons drives them reflectively and degrades to nothing when
@@ -251,16 +251,16 @@ internal static class Cannons
         // The gun's resting direction at zero pitch and yaw, flattened. Subtracting it steps
         // behind the gun. If it is nearly vertical (horizontal length under 0.1), the ship's right
         // axis stands in.
-        Vector3 astern = Direction(g, 0f, 0f);
-        astern.y = 0f;
-        astern = astern.sqrMagnitude > 0.01f ? astern.normalized : g.Ship.transform.right;
-        float deck = g.Tr.position.y;
+        Vector3 facing = Direction(g, 0f, 0f);
+        facing.y = 0f;
+        facing = facing.sqrMagnitude > 0.01f ? facing.normalized : g.Ship.transform.right;
+        float gunHeight = g.Tr.position.y;
         // The preferred distance is tried first, then nearer, then farther.
         foreach (float behind in new[] { 1.3f, 1.0f, 1.6f })
         {
             // Starts 1.2 above the gun and reaches 3 down, so decks from 1.2 above to 1.8 below
             // gun height can be found.
-            var hits = Physics.RaycastAll(g.Tr.position - astern * behind + Vector3.up * 1.2f, Vector3.down, 3f, s_deckMask, QueryTriggerInteraction.Ignore);
+            var hits = Physics.RaycastAll(g.Tr.position - facing * behind + Vector3.up * 1.2f, Vector3.down, 3f, s_deckMask, QueryTriggerInteraction.Ignore);
             foreach (RaycastHit hit in hits)
             {
                 // Hits on terrain or on another ship are skipped, so the post stays on this ship.
@@ -278,8 +278,8 @@ internal static class Cannons
             }
         }
         // Last resort: 1.3 behind the gun at the gun's own height, with no deck check.
-        Vector3 fallback = g.Tr.position - astern * 1.3f;
-        fallback.y = deck;
+        Vector3 fallback = g.Tr.position - facing * 1.3f;
+        fallback.y = gunHeight;
         return fallback;
     }
 
@@ -396,20 +396,20 @@ internal static class Cannons
             return false;
         }
         Vector3 aim = Ballistics.Aim(g.Muzzle.position, target, load.Speed, load.Gravity);
-        Vector3 bow = Direction(g, 0f, 0f);
+        Vector3 rest = Direction(g, 0f, 0f);
         var flatAim = new Vector3(aim.x, 0f, aim.z);
-        var flatBow = new Vector3(bow.x, 0f, bow.z);
+        var flatRest = new Vector3(rest.x, 0f, rest.z);
         // Yaw is undefined when either direction is vertical, so no shot is tried.
-        if (flatAim.sqrMagnitude < 0.0001f || flatBow.sqrMagnitude < 0.0001f)
+        if (flatAim.sqrMagnitude < 0.0001f || flatRest.sqrMagnitude < 0.0001f)
         {
             return false;
         }
-        // Measured around world up: with the bow along +z and the aim along +x, yaw is +90.
-        yaw = Vector3.SignedAngle(flatBow, flatAim, Vector3.up);
+        // Measured around world up: with the resting direction along +z and the aim along +x, yaw is +90.
+        yaw = Vector3.SignedAngle(flatRest, flatAim, Vector3.up);
         float wanted = Mathf.Asin(Mathf.Clamp(aim.normalized.y, -1f, 1f)) * Mathf.Rad2Deg;
-        float bowPitch = Mathf.Asin(Mathf.Clamp(bow.normalized.y, -1f, 1f)) * Mathf.Rad2Deg;
+        float restPitch = Mathf.Asin(Mathf.Clamp(rest.normalized.y, -1f, 1f)) * Mathf.Rad2Deg;
         // For example, a wanted 10°, a resting 2° and a load pitch of 5° give 3°.
-        pitch = wanted - bowPitch - load.Pitch;
+        pitch = wanted - restPitch - load.Pitch;
         var args = new object[] { g.Name, 0f, 0f, 0f, 0f };
         // GetAimLimits writes its out parameters back into args. Slots 1 to 4 are yaw min, yaw
         // max, pitch min and pitch max, and the bounds below are inclusive.

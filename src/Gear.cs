@@ -353,9 +353,9 @@ internal static class Gear
         ItemDrop.ItemData right = npc.Right;
         // A shield is only added when the left hand holds no bow and the right hand is empty or
         // one-handed.
-        bool oneHanded = npc.Left?.m_shared.m_itemType != ItemDrop.ItemData.ItemType.Bow
+        bool shieldFits = npc.Left?.m_shared.m_itemType != ItemDrop.ItemData.ItemType.Bow
             && (right == null || right.m_shared.m_itemType == ItemDrop.ItemData.ItemType.OneHandedWeapon);
-        if (role == Role.Combat && oneHanded)
+        if (role == Role.Combat && shieldFits)
         {
             ItemDrop.ItemData shield = null;
             // Shields with zero base block power are never equipped.
