@@ -164,7 +164,7 @@ internal static class CommandWheel
             Character ch = root.GetComponentInParent<Character>();
             if (ch)
             {
-                if ((object)ch is MivoviaNpc || ch.IsPlayer()) continue;
+                if (ch is MivoviaNpc || ch.IsPlayer()) continue;
                 // A dead or non-hostile creature in front blocks the pick outright, and there is
                 // no fallback to the crosshair search.
                 if (ch.IsDead() || !BaseAI.IsEnemy(lead, ch)) return null;
@@ -365,15 +365,14 @@ internal static class CommandWheel
         GUI.matrix = Matrix4x4.TRS(Vector3.zero, Quaternion.identity, new Vector3(s, s, 1f));
         // Divided by the scale because the GUI matrix multiplies every coordinate by it again.
         Vector2 c = new(Screen.width / s * 0.5f, Screen.height / s * 0.5f);
-        // r1 is the vertical radius and r2 the horizontal one, so labels sit on an ellipse. Past 8
-        // entries it widens from 290 to 345 across.
-        float r1 = count > 8 ? 240f : 220f;
-        float r2 = count > 8 ? 345f : 290f;
+        // Labels sit on an ellipse. Past 8 entries its horizontal radius widens from 290 to 345.
+        float radiusY = count > 8 ? 240f : 220f;
+        float radiusX = count > 8 ? 345f : 290f;
         // With up to 8 entries the disc is 840 wide and 700 high, about 260 beyond each diameter
         // to cover the 230 by 44 labels.
-        float halfH = r1 * 2f + 260f;
-        float halfW = r2 * 2f + 260f;
-        GUI.DrawTexture(new Rect(c.x - halfW * 0.5f, c.y - halfH * 0.5f, halfW, halfH), UiStyle.Disc);
+        float discH = radiusY * 2f + 260f;
+        float discW = radiusX * 2f + 260f;
+        GUI.DrawTexture(new Rect(c.x - discW * 0.5f, c.y - discH * 0.5f, discW, discH), UiStyle.Disc);
 
         for (int i = 0; i < count; i++)
         {
@@ -381,7 +380,7 @@ internal static class CommandWheel
             float angle = i * Mathf.PI * 2f / count;
             // Uses the same convention as the pointer math in HandleInput: slot 0 at the top, then
             // clockwise. Changing one without the other breaks mouse selection.
-            Vector2 pos = new(c.x + Mathf.Sin(angle) * r2, c.y - Mathf.Cos(angle) * r1);
+            Vector2 pos = new(c.x + Mathf.Sin(angle) * radiusX, c.y - Mathf.Cos(angle) * radiusY);
             Rect rect = new(pos.x - 115f, pos.y - 22f, 230f, 44f);
             GUIStyle style = !n.Enabled ? UiStyle.SectorDisabled
                 : i == sel || n.Active ? UiStyle.SectorActive : UiStyle.Sector;

@@ -142,12 +142,11 @@ internal sealed class GameWheel : IRadialConfig
                 item.Icon.color = new Color(1f, 1f, 1f, 0.3f);
             }
             item.CloseOnInteract = () => enabled;
-            OrderNode captured = node;
             item.Interact = () =>
             {
                 if (enabled)
                 {
-                    captured.Run?.Invoke();
+                    node.Run?.Invoke();
                 }
                 return true;
             };

@@ -340,20 +340,17 @@ internal static class Orders
         };
         foreach (FormationShape s in new[] { FormationShape.Arc, FormationShape.Wedge, FormationShape.Column, FormationShape.Ring, FormationShape.Free })
         {
-            // Copied so each entry applies its own shape when clicked.
-            FormationShape chosen = s;
             bool on = s == now;
             node.Children.Add(new OrderNode
             {
                 Label = ShapeName(s), Active = on, Hint = on ? L("$mivovia_form_now") : L("$mivovia_form_" + s.ToString().ToLowerInvariant() + "_hint"),
                 Icon = Icons.FormationIcon(s),
-                Run = () => { Formation.Choose(chosen, null); if (lead) lead.SayOnce("$mivovia_say_formation", 4f); },
+                Run = () => { Formation.Choose(s, null); if (lead) lead.SayOnce("$mivovia_say_formation", 4f); },
             });
         }
         var spacing = new OrderNode { Label = L("$mivovia_cmd_spacing"), Icon = Icons.SpacingIcon(gap), Hint = SpacingLabel(gap), Children = new List<OrderNode>() };
         foreach (float v in Formation.WheelSpacings)
         {
-            float chosen = v;
             // Floats are compared with a 0.05 m tolerance, so a configured 2.0 still lights the 2
             // m entry.
             bool on = Mathf.Abs(v - gap) < 0.05f;
@@ -361,7 +358,7 @@ internal static class Orders
             {
                 Label = SpacingLabel(v), Active = on, Hint = on ? L("$mivovia_form_now") : null,
                 Icon = Icons.SpacingIcon(v),
-                Run = () => { Formation.Choose(null, chosen); if (lead) lead.SayOnce("$mivovia_say_formation", 4f); },
+                Run = () => { Formation.Choose(null, v); if (lead) lead.SayOnce("$mivovia_say_formation", 4f); },
             });
         }
         node.Children.Add(spacing);
