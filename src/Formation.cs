@@ -97,12 +97,12 @@ internal static class Formation
         if (track.Shape != FormationShape.Free)
         {
             // Entry j of the string is the member in slot j, written as "UserID:ID;".
-            ZDOID[] byZdo = new ZDOID[track.Members.Count];
+            ZDOID[] bySlot = new ZDOID[track.Members.Count];
             for (int i = 0; i < track.Members.Count && i < track.SlotOf.Length; i++)
             {
-                byZdo[track.SlotOf[i]] = track.Members[i].NView.GetZDO().m_uid;
+                bySlot[track.SlotOf[i]] = track.Members[i].NView.GetZDO().m_uid;
             }
-            foreach (ZDOID uid in byZdo)
+            foreach (ZDOID uid in bySlot)
             {
                 order.Append(uid.UserID).Append(':').Append(uid.ID).Append(';');
             }
@@ -430,11 +430,11 @@ internal static class Formation
         // the trail point 1.5 m back, at up to 2.5 rad/s. Standing still leaves it unchanged.
         if (t.Velocity.magnitude > 0.7f)
         {
-            Vector3 cb = pos - PointBack(t, MinSpacing);
-            cb.y = 0f;
-            if (cb.magnitude > 1.2f)
+            Vector3 travel = pos - PointBack(t, MinSpacing);
+            travel.y = 0f;
+            if (travel.magnitude > 1.2f)
             {
-                t.Heading = Vector3.RotateTowards(t.Heading, cb.normalized, 2.5f * dt, 0f).normalized;
+                t.Heading = Vector3.RotateTowards(t.Heading, travel.normalized, 2.5f * dt, 0f).normalized;
             }
         }
 
@@ -552,11 +552,7 @@ internal static class Formation
             return;
         }
         // The local leader keeps its current slots unless Assign finds a clearly cheaper layout.
-        int[] reassigned = Assign(t, t.SlotOf);
-        if (reassigned != t.SlotOf)
-        {
-            t.SlotOf = reassigned;
-        }
+        t.SlotOf = Assign(t, t.SlotOf);
     }
 
     /// <summary>
@@ -622,15 +618,15 @@ internal static class Formation
         {
             return best;
         }
-        float current_cost = 0f;
+        float currentCost = 0f;
         for (int m = 0; m < n; m++)
         {
-            current_cost += cost[m, current[m]];
+            currentCost += cost[m, current[m]];
         }
         // Switching needs a 30% gain plus a 4 m² margin, so small jitter never reshuffles. With a
         // current cost of 20, best must be under 10. Below a current cost of about 5.7, no switch
         // ever happens.
-        return bestCost < current_cost * 0.7f - 4f ? best : current;
+        return bestCost < currentCost * 0.7f - 4f ? best : current;
     }
 
     /// <summary>

@@ -12,7 +12,7 @@ namespace Mivovia
         internal static readonly HashSet<Inventory> Bags = new HashSet<Inventory>();
 
         private static readonly FieldInfo s_inventoryField = AccessTools.Field(typeof(Humanoid), "m_inventory");
-        private static readonly FieldInfo s_inventoryName  = AccessTools.Field(typeof(Inventory), "m_name");
+        private static readonly FieldInfo s_inventoryNameField = AccessTools.Field(typeof(Inventory), "m_name");
         private static readonly MethodInfo s_containerLoad = AccessTools.Method(typeof(Container), "Load");
         private static readonly AccessTools.FieldRef<Character, float> s_lastGroundTouch = AccessTools.FieldRefAccess<Character, float>("m_lastGroundTouch");
 
@@ -119,7 +119,7 @@ namespace Mivovia
             if (inv == null) { return; }
             s_inventoryField.SetValue(this, inv);
             Bags.Add(inv);
-            inv.m_onChanged = (Action)Delegate.Combine(inv.m_onChanged, new Action(OnBagChanged));
+            inv.m_onChanged += OnBagChanged;
             m_bound = true;
         }
 
@@ -130,7 +130,7 @@ namespace Mivovia
             if (!m_bound) { return; }
 
             string wantedName = GetHelperName();
-            if (wantedName != m_lastBagName) { m_lastBagName = wantedName; s_inventoryName.SetValue(m_bag.GetInventory(), wantedName); m_bag.m_name = wantedName; }
+            if (wantedName != m_lastBagName) { m_lastBagName = wantedName; s_inventoryNameField.SetValue(m_bag.GetInventory(), wantedName); m_bag.m_name = wantedName; }
 
             bool owner = m_nview.IsOwner();
             if (owner && !m_wasOwner) { OnBecameOwner(); }
@@ -233,7 +233,7 @@ namespace Mivovia
 
         public static void OnConfigChanged()
         {
-            foreach (MivoviaNpc i in All) { if (i) { i.ApplyHealthConfig(); } }
+            foreach (MivoviaNpc npc in All) { if (npc) { npc.ApplyHealthConfig(); } }
         }
 
         public long GetOwnerId() { return m_nview.IsValid() ? m_nview.GetZDO().GetLong(Keys.OwnerId) : 0; }
@@ -915,7 +915,7 @@ namespace Mivovia
             else
             {
                 // Seated: face the chair's forward (or the ship's on a bench) and aim the look there too.
-                Vector3 fwd = m_seat.Chair ? seat.forward : ((Component)m_seat.Ship).transform.forward;
+                Vector3 fwd = m_seat.Chair ? seat.forward : m_seat.Ship.transform.forward;
                 fwd.y = 0f;
                 if (fwd.sqrMagnitude > 0.01f) { transform.rotation = Quaternion.LookRotation(fwd.normalized); SetLookDir(fwd.normalized); }
             }
@@ -927,10 +927,10 @@ namespace Mivovia
         {
             if (Riding)
             {
-                ZNetView shipNv = ((Component)m_seat.Ship).GetComponent<ZNetView>();
+                ZNetView shipNv = m_seat.Ship.GetComponent<ZNetView>();
                 if (shipNv && shipNv.IsValid())
                 {
-                    Transform t = ((Component)m_seat.Ship).transform;
+                    Transform t = m_seat.Ship.transform;
                     parent = shipNv.GetZDO().m_uid;
                     attachJoint = "";
                     relativePos = t.InverseTransformPoint(transform.position);

@@ -234,7 +234,7 @@ internal static class Patches
         private static bool Prefix(HitData hit)
         {
             // Returning false skips the original, so building pieces take no damage from helpers.
-            return !Patches.IsHelper(hit.GetAttacker());
+            return !IsHelper(hit.GetAttacker());
         }
     }
 
@@ -392,7 +392,7 @@ internal static class Patches
             if (__instance != Player.m_localPlayer || __instance.IsTeleporting()) return;
 
             Vector3 point = __instance.transform.position;
-            List<ZDOID> orphans = new();
+            List<ZDOID> remote = new();
 
             foreach (ZDOID id in s_portalFollowers)
             {
@@ -407,13 +407,13 @@ internal static class Patches
                 else
                 {
                     // Helpers not loaded here, or owned by another client, go over the network.
-                    orphans.Add(id);
+                    remote.Add(id);
                 }
             }
 
             // Cleared so each teleport moves its followers only once.
             s_portalFollowers.Clear();
-            if (orphans.Count > 0) Net.SendTeleport(orphans, point);
+            if (remote.Count > 0) Net.SendTeleport(remote, point);
         }
     }
 
