@@ -428,8 +428,7 @@ namespace Mivovia
             // The kind, remains and origin are recorded once, from the first piece, for chaining.
             if (m_focusPrefab == 0)
             {
-                ZNetView prefab = m_focus.GetComponent<ZNetView>();
-                m_focusPrefab = prefab.GetZDO().GetPrefab();
+                m_focusPrefab = m_focus.GetComponent<ZNetView>().GetZDO().GetPrefab();
                 m_focusRemains = Targets.RemainsOf(m_focus);
                 m_focusOrigin = m_focus.transform.position;
             }
@@ -825,16 +824,16 @@ namespace Mivovia
                         continue;
                     }
                     Vector3 delta = (transform.position - other.transform.position).Horizontal();
-                    float toward = delta.magnitude;
+                    float gap = delta.magnitude;
                     // Neighbours closer than 0.85·s push the helper off by the missing distance.
                     // With s = 2 and a neighbour 1 m away, the push is 1 m.
-                    if (toward < s * 0.85f)
+                    if (gap < s * 0.85f)
                     {
                         // When two helpers stand on the same spot, a random direction breaks the
                         // tie.
-                        Vector3 away = toward > 0.05f ? delta / toward
+                        Vector3 away = gap > 0.05f ? delta / gap
                             : Quaternion.Euler(0f, Random.Range(0f, 360f), 0f) * Vector3.forward;
-                        push += away * (s - toward);
+                        push += away * (s - gap);
                     }
                 }
                 Vector3 fromLeader = (transform.position - lp).Horizontal();
@@ -889,13 +888,13 @@ namespace Mivovia
             {
                 m_slotCheck = 0.3f;
                 m_slotFree = false;
-                Vector3 away = (lp - slot).Horizontal();
-                away = away.sqrMagnitude > 0.01f ? away.normalized : Vector3.forward;
-                Vector3 side = Vector3.Cross(Vector3.up, away);
+                Vector3 toLeader = (lp - slot).Horizontal();
+                toLeader = toLeader.sqrMagnitude > 0.01f ? toLeader.normalized : Vector3.forward;
+                Vector3 side = Vector3.Cross(Vector3.up, toLeader);
                 // Shifts are tried in order: the slot itself, 1.2 m to either side, then 1.2 m
                 // toward the leader. The first free one is kept until the next check 0.3 s later.
                 foreach (Vector3 shift in new[] { Vector3.zero, side * 1.2f,
-                                                  -side * 1.2f, away * 1.2f })
+                                                  -side * 1.2f, toLeader * 1.2f })
                 {
                     if (SlotFree(lp, slot + shift, out m_slotFloor))
                     {
@@ -1155,14 +1154,14 @@ namespace Mivovia
                     Character target = ai ? ai.GetTargetCreature() : null;
                     // An animal counts as hostile when it is targeting this helper, a player or
                     // another helper.
-                    bool hard = target && (target == m_character
+                    bool hostile = target && (target == m_character
                         || target.IsPlayer() || target is MivoviaNpc);
                     if (mode == Mode.Hunt && Targets.IsHuntable(c, m_npc.GetFilterSet()))
                     {
                         // Hunted animals are looked for across the whole work area plus 10 m.
                         scan = Cfg.WorkRadius + FocusChainRadius;
                     }
-                    else if (!hard)
+                    else if (!hostile)
                     {
                         continue;
                     }
@@ -1867,16 +1866,16 @@ namespace Mivovia
                 }
                 Vector3 center = s_doorHits[i].bounds.center;
                 center.y = door.transform.position.y;
-                Vector3 right = door.transform.forward;
-                right.y = 0f;
-                right.Normalize();
+                Vector3 fwd = door.transform.forward;
+                fwd.y = 0f;
+                fwd.Normalize();
                 foreach (float side in new[] { 1f, -1f })
                 {
                     // Both orientations are tried. The near point a and the far point b sit 1.2 m
                     // on either side of the door along its forward axis, so either face can be the
                     // approach.
-                    Vector3 a = center + right * (side * 1.2f);
-                    Vector3 b = center - right * (side * 1.2f);
+                    Vector3 a = center + fwd * (side * 1.2f);
+                    Vector3 b = center - fwd * (side * 1.2f);
                     // The far side of the door must see the point.
                     Vector3 top = b + Vector3.up;
                     Vector3 to = point + Vector3.up * 0.4f;
@@ -1982,7 +1981,6 @@ namespace Mivovia
         private void DoLoot(float dt)
         {
             Vector3 anchor = m_npc.GetAnchor();
-            var bag = m_npc.Bag;
             if (m_bagFull)
             {
                 m_bagFull = false;
@@ -2279,8 +2277,8 @@ namespace Mivovia
             // s_lastNear is static and keyed by each helper's ZDOID, so the record survives this
             // component being recreated. It is refreshed once a second while within 15 m. A gap of
             // more than 180 s earns the welcome.
-            if (s_lastNear.TryGetValue(key, out float away)
-                && Time.time - away > 180f && !m_enemy)
+            if (s_lastNear.TryGetValue(key, out float lastNearAt)
+                && Time.time - lastNearAt > 180f && !m_enemy)
             {
                 m_npc.Remark("welcome", 3, 300f);
                 if (Cfg.Lively && !Sitting)
@@ -2442,10 +2440,9 @@ namespace Mivovia
                     int slot = (Mathf.Abs(m_npc.NView.GetZDO().m_uid.GetHashCode()) % 5) - 2;
                     away = Quaternion.Euler(0f, slot * 40f, 0f) * away.normalized;
                     Vector3 spot = f + away * 2.1f;
-                    Vector3 th = spot + Vector3.up;
                     // The floor is searched from 1 m above the seat and used only within 1.5 m of
                     // the fire's height. Otherwise the seat keeps the fire's height.
-                    if (ZoneSystem.instance.FindFloor(th, out float gh) && Mathf.Abs(gh - f.y) < 1.5f)
+                    if (ZoneSystem.instance.FindFloor(spot + Vector3.up, out float gh) && Mathf.Abs(gh - f.y) < 1.5f)
                     {
                         spot.y = gh;
                     }
@@ -2756,8 +2753,8 @@ namespace Mivovia
             away.y = 0f;
             // The side the helper stands on, by the sign against the door's forward axis, is
             // passed to the door's UseDoor call.
-            bool inside = Vector3.Dot(door.transform.forward, away.normalized) < 0f;
-            nv.InvokeRPC("UseDoor", inside);
+            bool forward = Vector3.Dot(door.transform.forward, away.normalized) < 0f;
+            nv.InvokeRPC("UseDoor", forward);
             StopMoving();
             LookAt(door.transform.position + Vector3.up);
             // The helper stands still for 0.7 s while the door swings. MoveSmart and DoorAhead
@@ -3633,37 +3630,37 @@ namespace Mivovia
         {
             goal = Vector3.zero;
             bool leaderAshore = leader && !m_leaderShip && Ships.OnSolidGround(leader);
-            bool side = false;
+            bool hasGoal = false;
             switch (mode)
             {
                 case Mode.Follow:
                     if (leaderAshore)
                     {
                         goal = leader.transform.position;
-                        side = true;
+                        hasGoal = true;
                     }
                     break;
                 case Mode.Wait:
                     if (!m_anchorAboard)
                     {
                         goal = m_npc.GetAnchor();
-                        side = true;
+                        hasGoal = true;
                     }
                     break;
                 default:
                     if (!m_anchorAboard)
                     {
                         goal = m_npc.GetAnchor();
-                        side = true;
+                        hasGoal = true;
                     }
                     else if (leaderAshore)
                     {
                         goal = leader.transform.position;
-                        side = true;
+                        hasGoal = true;
                     }
                     break;
             }
-            if (!side)
+            if (!hasGoal)
             {
                 m_goAshoreSince = -1f;
                 return false;
@@ -3683,7 +3680,7 @@ namespace Mivovia
             m_npc.CancelDraw();
             float toGoal = Utils.DistanceXZ(goal, transform.position);
             // Close enough: leap right to the goal.
-            if (toGoal <= 12f)
+            if (toGoal <= LeapRange)
             {
                 Vector3 spot = MivoviaNpc.FreeSpotNear(goal, 1.5f, transform.position - goal);
                 if (Ships.IsDryLand(spot))
@@ -3698,7 +3695,7 @@ namespace Mivovia
             shore.Normalize();
             // Landing spots are tried from min(12, distance) down to 3 m in 1.5 m steps: 12, 10.5,
             // 9, 7.5, 6, 4.5, 3.
-            for (float step = Mathf.Min(12f, toGoal); step >= 3f; step -= 1.5f)
+            for (float step = Mathf.Min(LeapRange, toGoal); step >= 3f; step -= 1.5f)
             {
                 Vector3 spot = transform.position + shore * step;
                 spot.y = ZoneSystem.instance ? ZoneSystem.instance.GetGroundHeight(spot) : spot.y;
